@@ -1,0 +1,18 @@
+using Nop.Core.Domain.Directory;
+
+namespace MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
+
+public class Przelewy24CartQuote
+{
+    public Guid OrderGuid { get; set; }
+    public bool Reused { get; set; }
+    public decimal OrderTotal { get; set; }
+    public long AmountMinor { get; set; }
+    public Currency Currency { get; set; }
+    public string CurrencyCode { get; set; }
+    public decimal Rate { get; set; }
+    public string Fingerprint { get; set; }
+    public int LanguageId { get; set; }
+    public int CurrencyId { get; set; }
+    public string Language { get; set; }
+}

@@ -1,0 +1,43 @@
+using System.Collections.Concurrent;
+
+namespace MelveVo.Plugin.Payments.Przelewy24Payment.Helpers;
+
+public static class Przelewy24OrderLock
+{
+    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> survivors = new();
+
+    public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
+    {
+        var semaphore = survivors.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+        var acquired = await semaphore.WaitAsync(timeoutMs);
+        return new Lease(orderGuid, semaphore, acquired);
+    }
+
+    private sealed class Lease : IDisposable
+    {
+        private readonly Guid orderGuid;
+        private readonly SemaphoreSlim semaphore;
+        private readonly bool acquired;
+        private bool released;
+
+        public Lease(Guid orderGuid, SemaphoreSlim semaphore, bool acquired)
+        {
+            this.orderGuid = orderGuid;
+            this.semaphore = semaphore;
+            this.acquired = acquired;
+        }
+
+        public void Dispose()
+        {
+            if (released)
+                return;
+
+            released = true;
+            if (acquired)
+                semaphore.Release();
+
+            if (semaphore.CurrentCount == 1)
+                survivors.TryRemove(orderGuid, out _);
+        }
+    }
+}

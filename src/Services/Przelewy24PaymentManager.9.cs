@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
+using MelveVo.Plugin.Payments.Przelewy24Payment.Helpers;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+
+namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services;
+
+public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
+{
+    public async Task<(Order Order, IList<string> Warnings, bool CartChanged)> CreateOrderAsync(Przelewy24Transaction transaction)
+    {
+        var warnings = new List<string>();
+
+        var order = await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+
+        if (order != null)
+            return (order, warnings, false);
+
+        var customer = await _customerService.GetCustomerByIdAsync(transaction.CustomerId);
+
+        if (customer == null || customer.Deleted)
+        {
+            warnings.Add(string.Format(await _localizationService.GetResourceAsync(LocalizationResources.Customer), transaction.CustomerId));
+            return (null, warnings, false);
+        }
+
+        var store = await _storeService.GetStoreByIdAsync(transaction.StoreId) ?? await _storeContext.GetCurrentStoreAsync();
+
+        var cartChanged = false;
+
+        order = await WithWorkingLanguageAndCurrencyAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        {
+            var result = await PlaceOrderAsync(transaction, customer, store, warnings);
+            cartChanged = result.CartChanged;
+            return result.Order;
+        });
+
+        return (order, warnings, cartChanged);
+    }
+
+    private async Task<Language> GetLanguageAsync(int languageId)
+    {
+        Language language = null;
+
+        if (languageId > 0)
+            language = await _languageService.GetLanguageByIdAsync(languageId);
+
+        return language ?? await _workContext.GetWorkingLanguageAsync();
+    }
+
+    private async Task<Order> FindOrderAsync(Przelewy24Transaction transaction)
+    {
+        if (transaction.OrderId > 0)
+        {
+            var order1 = await _orderService.GetOrderByIdAsync(transaction.OrderId);
+
+            if (order1 != null)
+                return order1;
+        }
+
+        return await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+    }
+
+    private async Task<decimal> GetCurrencyRateAsync(string currencyCode, Order order, decimal transactionRate)
+    {
+        var primaryCurrency = await GetCurrencyAsync();
+
+        if (string.Equals(currencyCode, primaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
+            return decimal.One;
+
+        if (string.Equals(currencyCode, order.CustomerCurrencyCode, StringComparison.OrdinalIgnoreCase) && order.CurrencyRate > decimal.Zero)
+            return order.CurrencyRate;
+
+        return transactionRate > decimal.Zero ? transactionRate : decimal.One;
+    }
+
+    private Task<Currency> GetCurrencyAsync()
+        => _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+
+    private async Task<long> GetCurrencyAmountAsync(Przelewy24Transaction transaction, Order order)
+    {
+        var primaryCurrency = await GetCurrencyAsync();
+
+        var currency = await _currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
+
+        var amount = order.OrderTotal;
+
+        if (!string.Equals(transaction.CurrencyCode, primaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
+        {
+            var currencyRate = string.Equals(order.CustomerCurrencyCode, transaction.CurrencyCode, StringComparison.OrdinalIgnoreCase) && order.CurrencyRate > decimal.Zero
+                ? order.CurrencyRate : transaction.CurrencyRate > decimal.Zero ? transaction.CurrencyRate : decimal.One;
+
+            amount *= currencyRate;
+        }
+
+        var amountInCurrency = await ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
+
+        return Przelewy24Amount.ToMinor(amountInCurrency);
+    }
+
+    private async Task WriteLogAsync(string message)
+    {
+        if (_logApiErrors && _logger != null)
+            await _logger.LogMessageAsync(message);
+    }
+}
