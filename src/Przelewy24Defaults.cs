@@ -20,12 +20,12 @@ public static class Przelewy24Defaults
     /// <summary>
     /// Gets the live payment page base url.
     /// </summary>
-    public static string PaymentPageUrlLive => "https://secure.przelewy24.pl/trnRequest";
+    public static string PaymentPageUrlLive => "https://secure.przelewy24.pl/trnRequest/{0}";
 
     /// <summary>
     /// Gets the sandbox payment page base url.
     /// </summary>
-    public static string PaymentPageUrlSandbox => "https://sandbox.przelewy24.pl/trnRequest";
+    public static string PaymentPageUrlSandbox => "https://sandbox.przelewy24.pl/trnRequest/{0}";
 
     #endregion
 
@@ -34,7 +34,7 @@ public static class Przelewy24Defaults
     /// <summary>
     /// Gets the default user-Agent header value.
     /// </summary>
-    public static string UserAgent => $"NopCommerce-P24-MelveVo/{Przelewy24PaymentPlugin.PluginVersion}";
+    public static string UserAgent => $"NopCommerce-P24-MelveVo/{Przelewy24PaymentProcessor.PluginVersion}";
 
     /// <summary>
     /// Gets the timeout (in seconds) applied to Przelewy24 API requests.
@@ -118,7 +118,7 @@ public static class Przelewy24Defaults
     /// Gets the cache key used for the cached payment methods list.
     /// Per-store, per-currency, per-language.
     /// </summary>
-    public static string MethodsCacheKey => "MelveVo.P24.Methods";
+    public static string MethodsCacheKey => "MelveVo.P24.Methods.{0}-{1}-{2}-{3}-{4}";
 
     /// <summary>
     /// Gets the TTL (minutes) of the cached payment methods list.
@@ -296,10 +296,10 @@ public static class Przelewy24Defaults
     #region Scheduled task
 
     /// <summary>
-    /// Gets the (type) system name a scheduled-task entity carries (matches <see cref="Przelewy24ReconcileTask"/>).
+    /// Gets the (type) system name a scheduled-task entity carries (matches <see cref="Przelewy24ReconciliationTask"/>).
     /// IScheduleTaskService runtime references type by fully-qualified name; the constant is used by the migration.
     /// </summary>
-    public static string TaskType => "MelveVo.Plugin.Payments.Przelewy24Payment.Przelewy24ReconcileTask";
+    public static string TaskType => "MelveVo.Plugin.Payments.Przelewy24Payment.Przelewy24ReconciliationTask, MelveVo.Plugin.Payments.Przelewy24Payment";
 
     /// <summary>
     /// Gets the display name of the recurring reconciliation task.
@@ -443,6 +443,133 @@ public static class Przelewy24Defaults
     /// form.
     /// </summary>
     public static int RefundDoubleClickSeconds => 60;
+
+    #endregion
+
+    #region Plugin, views and text
+
+    /// <summary>
+    /// Gets the plugin system name.
+    /// </summary>
+    public static string PluginSystemName => PluginLog.SystemName;
+
+    /// <summary>
+    /// Gets the name of the payment info view.
+    /// </summary>
+    public static string ViewName => "PaymentInfo";
+
+    /// <summary>
+    /// Gets the route value name and value of the host's own checkout payment info page; the view component
+    /// rendered under any other page is rendered by an external checkout.
+    /// </summary>
+    public static string ExternalCheckoutRouteDataName => "action";
+
+    public static string ExternalCheckoutRouteDataValue => "PaymentInfo";
+
+    /// <summary>
+    /// Gets the system name of the terms of service topic.
+    /// </summary>
+    public static string TermsOfServiceSystemName => "ConditionsOfUse";
+
+    /// <summary>
+    /// Gets the prefix of the plugin's log lines.
+    /// </summary>
+    public static string LogPrefix => "[Przelewy24]";
+
+    /// <summary>
+    /// Gets the separator used to join several messages into one answer.
+    /// </summary>
+    public static string ResponseJoinSeparator => " ";
+
+    /// <summary>
+    /// Gets the country sent when the billing address has none.
+    /// </summary>
+    public static string DefaultCountry => "PL";
+
+    /// <summary>
+    /// Gets the encoding of the registered transaction.
+    /// </summary>
+    public static string DefaultEncoding => "UTF-8";
+
+    /// <summary>
+    /// Gets the token replaced by the order number in the transaction description.
+    /// </summary>
+    public static string OrderNumberToken => "ORDER_NR";
+
+    /// <summary>
+    /// Gets the token replaced by the store name in the transaction description.
+    /// </summary>
+    public static string StoreNameToken => "STORE_NAME";
+
+    /// <summary>
+    /// Gets the default transaction description ("Order No: ORDER_NR").
+    /// </summary>
+    public static string DefaultDescription => "Order No: " + OrderNumberToken;
+
+    /// <summary>
+    /// Gets the description template used when the settings hold none.
+    /// </summary>
+    public static string DefaultDescriptionTemplate => DefaultDescription;
+
+    #endregion
+
+    #region Notification fields
+
+    public static string NotificationRequestIdField => "sessionId";
+    public static string NotificationOrderIdField => "orderId";
+    public static string NotificationSessionIdField => "sessionId";
+    public static string NotificationAmountField => "amount";
+    public static string NotificationStatusField => "status";
+    public static string NotificationCurrencyField => "currency";
+    public static string NotificationOrderIdFieldAlt => "sessionId";
+    public static string NotificationSignField => "sign";
+
+    public static string SessionIdParamName => "sessionId";
+    public static string SignParamName => "sign";
+    public static string MerchantIdParamName => "merchantId";
+    public static string PosIdParamName => "posId";
+    public static string OrderIdParamName => "orderId";
+    public static string AmountParamName => "amount";
+    public static string CurrencyParamName => "currency";
+    public static string MethodIdParamName => "methodId";
+    public static string StatementParamName => "statement";
+
+    #endregion
+
+    #region Locale resources
+
+    public static string BackToCheckoutTextResource => "Plugins.Payments.Przelewy24.BackToCheckout";
+    public static string BackToOrderTextResource => "Plugins.Payments.Przelewy24.BackToOrder";
+    public static string OrderHandledMessageResource => "Plugins.Payments.Przelewy24.OrderHandled";
+    public static string RegistrationFailedResource => "Plugins.Payments.Przelewy24.RegistrationFailed";
+    public static string RedirectionFailedResource => "Plugins.Payments.Przelewy24.RedirectionFailed";
+    public static string TermsRequiredResource => "Plugins.Payments.Przelewy24.TermsRequired";
+    public static string CredentialsMissingResource => "Plugins.Payments.Przelewy24.CredentialsMissing";
+    public static string PaymentSystemErrorResource => "Plugins.Payments.Przelewy24.PaymentSystemError";
+    public static string CustomerNotFoundResource => "Plugins.Payments.Przelewy24.CustomerNotFound";
+    public static string NoTransactionMessageResource => "Plugins.Payments.Przelewy24.NoTransaction";
+    public static string TransactionErrorTextResource => "Plugins.Payments.Przelewy24.TransactionErrorText";
+    public static string ConfirmFailedResource => "Plugins.Payments.Przelewy24.ConfirmFailed";
+    public static string ConfirmUnknownResource => "Plugins.Payments.Przelewy24.ConfirmUnknown";
+    public static string PaymentReturnedResource => "Plugins.Payments.Przelewy24.PaymentReturned";
+    public static string DescriptionResourceName => "Plugins.Payments.Przelewy24.Description";
+    public static string DescriptionWithQuantityResourceName => "Plugins.Payments.Przelewy24.DescriptionWithQuantity";
+    public static string DescriptionSaleResourceName => "Plugins.Payments.Przelewy24.DescriptionSale";
+    public static string DescriptionCustomerResourceName => "Plugins.Payments.Przelewy24.DescriptionCustomer";
+
+    /// <summary>
+    /// Locale resource keys of the payment manager.
+    /// </summary>
+    public static class LocaleKeys
+    {
+        public static string MissingOrderTotal => "Plugins.Payments.Przelewy24.MissingOrderTotal";
+        public static string UnsupportedCurrency => "Plugins.Payments.Przelewy24.UnsupportedCurrency";
+        public static string CredentialsRequired => "Plugins.Payments.Przelewy24.CredentialsRequired";
+        public static string CheckoutShoppingCartIsEmpty => "Plugins.Payments.Przelewy24.CheckoutShoppingCartIsEmpty";
+        public static string PaymentProviderNotRespondingError => "Plugins.Payments.Przelewy24.PaymentProviderNotResponding";
+        public static string UnknownErrorOccurredInCheckout => "Plugins.Payments.Przelewy24.UnknownCheckoutError";
+        public static string Customer => "Plugins.Payments.Przelewy24.CustomerMissing";
+    }
 
     #endregion
 }

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
 using Nop.Web.Framework.Mvc.Routing;
-using Nop.Web.Infrastructure;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 
@@ -18,7 +17,6 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment
         public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
         {
             var language = GetLanguageRoutePattern();
-            language += "/";
 
             endpointRouteBuilder.MapControllerRoute(
                 Przelewy24Defaults.NotificationRoute,

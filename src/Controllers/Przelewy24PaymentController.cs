@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MelveVo.Plugin.Payments.Przelewy24Payment.Constants;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Helpers;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Models;
@@ -20,7 +19,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Stores;
 using Nop.Services.Customers;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -44,7 +42,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
         private readonly ILogger _logger;
         private readonly OrderSettings _orderSettings;
         private readonly bool _showDebugInfo;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
         #endregion
 
         #region Ctor
@@ -61,7 +59,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             ILogger logger,
             OrderSettings orderSettings,
             Przelewy24PaymentSettings przelewy24PaymentSettings,
-            FNSLogger fnsLogger)
+            ZENDATRALogger fnsLogger)
         {
             this._przelewy24PaymentManager = przelewy24PaymentManager;
             this._transactionService = transactionService;
@@ -322,7 +320,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             try
             {
                 var reusable = (await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
-                    .Where(t => t.Status == Przelewy24TransactionStatus.Created && !string.IsNullOrWhiteSpace(t.Token))
+                    .Where(t => t.Status == Przelewy24TransactionStatus.Registered && !string.IsNullOrWhiteSpace(t.Token))
                     .Take(3)
                     .ToList();
 
@@ -504,7 +502,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             {
                 bool headerReturned = false;
 
-                foreach (var tr in transactions.Where(t => t.Status == Przelewy24TransactionStatus.Created || t.Status == Przelewy24TransactionStatus.Expired || t.Status == Przelewy24TransactionStatus.OrderFailed))
+                foreach (var tr in transactions.Where(t => t.Status == Przelewy24TransactionStatus.Registered || t.Status == Przelewy24TransactionStatus.Expired || t.Status == Przelewy24TransactionStatus.OrderFailed))
                 {
                     if (string.IsNullOrWhiteSpace(tr.Token) && tr.Status != Przelewy24TransactionStatus.OrderFailed)
                     {
@@ -513,7 +511,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
 
                     var data = await _przelewy24PaymentManager.GetPaymentDataAsync(tr);
 
-                    for (int i = 0; attempt == 0 && i < Przelewy24Defaults.ReturnStatusRetries && data != null && data.P24Status == Constants.Przelewy24PaymentStatus.New; i++)
+                    for (int i = 0; attempt == 0 && i < Przelewy24Defaults.ReturnStatusRetries && data != null && data.P24Status == Przelewy24Codes.StatusNoPayment; i++)
                     {
                         await Task.Delay(Przelewy24Defaults.ReturnStatusDelayMs);
                         data = await _przelewy24PaymentManager.GetPaymentDataAsync(tr);
@@ -552,7 +550,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
                         return await ShowErrorsAsync(result.Warnings.Any() ? result.Warnings : new List<string> { await _localizationService.GetResourceAsync(Przelewy24Defaults.ConfirmUnknownResource) }, backToCheckout, backToCheckoutText);
                     }
 
-                    if (data.P24Status == Constants.Przelewy24PaymentStatus.Returned)
+                    if (data.P24Status == Przelewy24Codes.StatusReturned)
                     {
                         headerReturned = true;
                     }

@@ -278,7 +278,7 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
             WarningNotification(string.Format(warning, storeCurrency.CurrencyCode));
         }
 
-        return View(LogFilePath(PluginLog.File), model);
+        return View($"{PluginLog.Folder}/Views/Configure.cshtml", model);
     }
 
     [HttpPost]
@@ -440,14 +440,14 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
             var message = await _localizationService.GetResourceAsync("ZENDATRA.Przelewy24Payment.Configuration.ConnectionSuccessful");
             SuccessNotification(message);
 
-            await LogDebugAsync($"TestConnection OK. Store={storeId}, Merchant={settings.MerchantId}, Status={(int)response.StatusCode}");
+            await LogDebugAsync($"TestConnection OK. Store={storeId}, Merchant={settings.MerchantId}, Status={response}");
         }
         catch (Przelewy24Exception ex)
         {
             await _logger.WarningAsync($"{Przelewy24Defaults.PluginSystemName} TestConnection failed: {ex.Message}", ex);
 
             ErrorNotification(string.Format(await _localizationService.GetResourceAsync("ZENDATRA.Przelewy24Payment.Configuration.ConnectionFailed"), ex.Message));
-            await LogDebugAsync($"TestConnection failed. Store={storeId}, Message={ex.Message}, Status={(ex.StatusCode == null ? "null" : ((int)ex.StatusCode).ToString())}");
+            await LogDebugAsync($"TestConnection failed. Store={storeId}, Message={ex.Message}, Status={ex.Status}");
 
             return await Configure();
         }
@@ -494,7 +494,7 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
     public IActionResult ClearLogFile()
     {
         _zendatraLogger.ClearLogFile();
-        return RedirectToAction(nameof(Configure), null, new { area = Przelewy24Defaults.PluginSystemName });
+        return RedirectToAction(nameof(Configure), null, new { area = "Admin" });
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
@@ -507,7 +507,7 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
             return File(bytes, "text/plain", Path.GetFileName(_zendatraLogger.GetLogFilePath()));
         }
 
-        return RedirectToAction(nameof(Configure), null, new { area = Przelewy24Defaults.PluginSystemName });
+        return RedirectToAction(nameof(Configure), null, new { area = "Admin" });
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
@@ -528,6 +528,6 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
             }
         }
 
-        return RedirectToAction(nameof(Configure), null, new { area = Przelewy24Defaults.PluginSystemName });
+        return RedirectToAction(nameof(Configure), null, new { area = "Admin" });
     }
 }

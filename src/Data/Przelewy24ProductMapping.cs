@@ -15,8 +15,8 @@ public class BaseNameCompatibility : INameCompatibility
 
     public Dictionary<Type, string> TableNames => new()
     {
-        { typeof(Przelewy24Transaction), "Przelewy24_Transaction" },
-        { typeof(Przelewy24Refund), "Przelewy24_Refund" },
+        { typeof(Przelewy24Transaction), "ZENDATRA_Przelewy24Transaction" },
+        { typeof(Przelewy24Refund), "ZENDATRA_Przelewy24Refund" },
     };
 
     public Dictionary<(Type, string), string> ColumnName => new()
@@ -32,26 +32,26 @@ public class Przelewy24TransactionBuilder : NopEntityBuilder<Przelewy24Transacti
     {
         _ = table
             .WithColumn(nameof(Przelewy24Transaction.Id)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.OrderNoteId)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.OrderId)).AsGuid()
-            .WithColumn(nameof(Przelewy24Transaction.MerchantId)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.PosId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.StoreId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.OrderGuid)).AsGuid()
+            .WithColumn(nameof(Przelewy24Transaction.CustomerId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.OrderId)).AsInt32()
             .WithColumn(nameof(Przelewy24Transaction.SessionId)).AsString(100).NotNullable()
-            .WithColumn(nameof(Przelewy24Transaction.P24OrderId)).AsString(100).Nullable()
-            .WithColumn(nameof(Przelewy24Transaction.OriginAmount)).AsInt64()
-            .WithColumn(nameof(Przelewy24Transaction.PaidAmount)).AsInt64()
-            .WithColumn(nameof(Przelewy24Transaction.Currency)).AsString(3).Nullable()
-            .WithColumn(nameof(Przelewy24Transaction.CommissionInPln)).AsDecimal(18, 8)
-            .WithColumn(nameof(Przelewy24Transaction.PaidAmountInPln)).AsDecimal(18, 4)
-            .WithColumn(nameof(Przelewy24Transaction.PaymentMethod)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.PaymentMethodType)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.MethodRefId)).AsString(200).Nullable()
-            .WithColumn(nameof(Przelewy24Transaction.Statement)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.ReportingStatus)).AsBoolean()
-            .WithColumn(nameof(Przelewy24Transaction.Sign)).AsString(32).Nullable()
-            .WithColumn(nameof(Przelewy24Transaction.Status)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.CreatedOnUtc)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.UpdatedOnUtc)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.Message)).AsString(1000).Nullable();
+            .WithColumn(nameof(Przelewy24Transaction.P24OrderId)).AsInt64()
+            .WithColumn(nameof(Przelewy24Transaction.Amount)).AsInt64()
+            .WithColumn(nameof(Przelewy24Transaction.OrderAttempts)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.CurrencyCode)).AsString(3).Nullable()
+            .WithColumn(nameof(Przelewy24Transaction.CurrencyRate)).AsDecimal(18, 8)
+            .WithColumn(nameof(Przelewy24Transaction.OrderTotal)).AsDecimal(18, 4)
+            .WithColumn(nameof(Przelewy24Transaction.MethodId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.PaidMethodId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.Token)).AsString(200).Nullable()
+            .WithColumn(nameof(Przelewy24Transaction.Statement)).AsString(200).Nullable()
+            .WithColumn(nameof(Przelewy24Transaction.RegulationAccept)).AsBoolean()
+            .WithColumn(nameof(Przelewy24Transaction.CartFingerprint)).AsString(32).Nullable()
+            .WithColumn(nameof(Przelewy24Transaction.StatusId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Transaction.CreatedOnUtc)).AsDateTime2()
+            .WithColumn(nameof(Przelewy24Transaction.UpdatedOnUtc)).AsDateTime2()
+            .WithColumn(nameof(Przelewy24Transaction.Note)).AsString(1000).Nullable();
     }
 }

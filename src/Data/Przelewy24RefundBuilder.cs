@@ -20,16 +20,16 @@ public class Przelewy24RefundBuilder : NopEntityBuilder<Przelewy24Refund>
         _ = table
             .WithColumn(nameof(Przelewy24Refund.Id)).AsInt32()
             .WithColumn(nameof(Przelewy24Refund.OrderId)).AsInt32()
-            .WithColumn(nameof(Przelewy24Refund.Przelewy24TransactionId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Refund.TransactionId)).AsInt32()
             .WithColumn(nameof(Przelewy24Refund.CreatedOnUtc)).AsDateTime2()
-            .WithColumn(nameof(Przelewy24Refund.Status)).AsString(45).Nullable()
-            .WithColumn(nameof(Przelewy24Refund.SessionId)).AsString(35).NotNullable()
-            .WithColumn(nameof(Przelewy24Refund.OrderId2)).AsInt64()
-            .WithColumn(nameof(Przelewy24Refund.OrderNumber)).AsString(100).Nullable()
+            .WithColumn(nameof(Przelewy24Refund.StatusId)).AsInt32()
+            .WithColumn(nameof(Przelewy24Refund.SessionId)).AsString(100).NotNullable()
+            .WithColumn(nameof(Przelewy24Refund.P24OrderId)).AsInt64()
+            .WithColumn(nameof(Przelewy24Refund.RequestId)).AsString(100).Nullable()
             .WithColumn(nameof(Przelewy24Refund.Amount)).AsInt64()
-            .WithColumn(nameof(Przelewy24Refund.Currency)).AsString(3).Nullable()
-            .WithColumn(nameof(Przelewy24Refund.RefundAmount)).AsDecimal(18, 4)
-            .WithColumn(nameof(Przelewy24Refund.ErrorCode)).AsInt32()
+            .WithColumn(nameof(Przelewy24Refund.CurrencyCode)).AsString(3).Nullable()
+            .WithColumn(nameof(Przelewy24Refund.AmountPrimary)).AsDecimal(18, 4)
+            .WithColumn(nameof(Przelewy24Refund.StoreId)).AsInt32()
             .WithColumn(nameof(Przelewy24Refund.Message)).AsString(500).Nullable();
     }
 

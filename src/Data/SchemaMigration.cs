@@ -53,7 +53,7 @@ public class SchemaMigration : Migration
         if (!Schema.Table(TransactionTableName).Index("IX_ZENDATRA_Przelewy24Transaction_Status_CreatedOnUtc").Exists())
             _ = Create.Index("IX_ZENDATRA_Przelewy24Transaction_Status_CreatedOnUtc")
                 .OnTable(TransactionTableName)
-                .OnColumn(nameof(Przelewy24Transaction.Status)).Ascending()
+                .OnColumn(nameof(Przelewy24Transaction.StatusId)).Ascending()
                 .OnColumn(nameof(Przelewy24Transaction.CreatedOnUtc)).Ascending()
                 .WithOptions()
                 .NonClustered();
@@ -71,7 +71,7 @@ public class SchemaMigration : Migration
                 .OnTable(RefundTableName)
                 .OnColumn(nameof(Przelewy24Refund.SessionId)).Ascending()
                 .WithOptions()
-                .Unique();
+                .NonClustered();
 
         if (!Schema.Table(RefundTableName).Index("IX_ZENDATRA_Przelewy24Refund_OrderId").Exists())
             _ = Create.Index("IX_ZENDATRA_Przelewy24Refund_OrderId")

@@ -14,7 +14,7 @@ public static class Przelewy24IpHelper
 
         foreach (var range in Przelewy24Defaults.NotificationIpRanges)
         {
-            if (IPNetwork.TryParse(range, out var network) && network.Contains(ip))
+            if ((IPNetwork.TryParse(range, out var network) && network.Contains(ip)) || (IPAddress.TryParse(range, out var single) && single.Equals(ip)))
                 return true;
         }
 

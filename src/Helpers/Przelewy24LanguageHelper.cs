@@ -19,7 +19,7 @@ public static class Przelewy24LanguageHelper
     public static string MethodsLanguage(string languageCulture)
     {
         if (string.IsNullOrWhiteSpace(languageCulture) || !languageCulture.Trim().StartsWith("pl", StringComparison.OrdinalIgnoreCase))
-            return P24Language.Pl;
+            return P24Language.En;
 
         return "pl";
     }

@@ -98,7 +98,7 @@ public interface IPrzelewy24PaymentManager
     /// <summary>
     /// Chosen method/regulation acceptance of an order.
     /// </summary>
-    (int? Method, bool RegulationAccept) GetSelectionFromOrder(Order order);
+    (int? methodId, bool regulationAccept) GetSelectionFromOrder(Order order);
 
     /// <summary>
     /// Validates cart eligibility.

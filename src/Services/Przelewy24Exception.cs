@@ -4,6 +4,17 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services;
 
 public class Przelewy24Exception(string message, Exception inner) : Exception(message, inner)
 {
+    public Przelewy24Exception(int status, string message) : this(message, null)
+    {
+        Status = status;
+    }
+
+    public Przelewy24Exception(int status, string message, int? code, string rawBody) : this(status, message)
+    {
+        Code = code;
+        RawBody = rawBody;
+    }
+
     /// <summary>
     /// HTTP status of the failed call; 0 where no HTTP status exists.
     /// </summary>

@@ -23,20 +23,20 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     /// <summary>
     /// Обрабатывает HTTP-уведомление Przelewy24 о возврате: проверяет IP, подпись и merchantId, обновляет или регистрирует возврат по заказу.
     /// </summary>
-    public async Task<Przelewy24NotificationResult> ProcessNotificationAsync(JObject body, string remoteIp)
+    public async Task<Przelewy24NotificationResult> ProcessRefundNotificationAsync(JObject body, string remoteIp)
     {
         var sessionId = GetString(body, "sessionId");
         var orderIdText = GetString(body, "orderId");
 
         var transaction = await _transactionService.GetTransactionBySessionIdAsync(sessionId);
-        var refund = await _transactionService.GetRefundByRefundsUuidAsync(orderIdText);
+        var refund = await _transactionService.GetRefundByRefundsUuidAsync(GetString(body, "refundsUuid"));
 
         var storeId = transaction?.StoreId
             ?? refund?.StoreId
             ?? -1;
         if (storeId < 0)
         {
-            await LogTransactionEventAsync($"RefundNotification: sessionId={sessionId}, orderIdText={orderIdText} — транзакция не найдена.");
+            await LogAsync($"RefundNotification: sessionId={sessionId}, orderIdText={orderIdText} — транзакция не найдена.");
 
             return Przelewy24NotificationResult.Ok;
         }
@@ -59,36 +59,36 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         {
             var signMessage = $"RefundNotification: неверная подпись, sessionId={sessionId}, ip={remoteIp}, body={body?.ToString(Newtonsoft.Json.Formatting.None)}";
             await _logger.WarningAsync(signMessage);
-            await LogTransactionEventAsync(signMessage);
+            await LogAsync(signMessage);
 
             return Przelewy24NotificationResult.BadRequest;
         }
 
-        if ((long?)GetNumber(body, "merchantId") != settings.MerchantId)
+        if ((long?)GetLong(body, "merchantId") != settings.MerchantId)
         {
-            await _logger.WarningAsync($"RefundNotification: sessionId={sessionId}, чужой merchantId={GetNumber(body, "merchantId")}.");
+            await _logger.WarningAsync($"RefundNotification: sessionId={sessionId}, чужой merchantId={GetLong(body, "merchantId")}.");
 
             return Przelewy24NotificationResult.BadRequest;
         }
 
-        var status = (int)GetNumber(body, "status");
-        var amount = GetNumber(body, "amount");
+        var status = (int)GetLong(body, "status");
+        var amount = GetLong(body, "amount");
 
         if (refund is not null)
         {
-            await UpdateRefundFromResultAsync(refund, status == 0, amount, "HTTP notification");
+            await NotifyRefundProcessedAsync(refund, status == 0, "HTTP notification", amount);
 
             return Przelewy24NotificationResult.Ok;
         }
 
         if (status != 0 || transaction is null)
         {
-            await LogTransactionEventAsync($"Загрузка отклонена: orderId={orderIdText}, sessionId={sessionId}, status={status}.");
+            await LogAsync($"Загрузка отклонена: orderId={orderIdText}, sessionId={sessionId}, status={status}.");
 
             return Przelewy24NotificationResult.Ok;
         }
 
-        var order = await GetOrderAsync(transaction);
+        var order = await FindOrderAsync(transaction);
         if (order is null)
         {
             return Przelewy24NotificationResult.Ok;
@@ -96,14 +96,14 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         using (await Przelewy24OrderLock.LockAsync(order.OrderGuid, 30000))
         {
-            var existing = await _transactionService.GetRefundByRefundsUuidAsync(orderIdText);
+            var existing = await _transactionService.GetRefundByRefundsUuidAsync(GetString(body, "refundsUuid"));
             if (existing is not null)
             {
                 return Przelewy24NotificationResult.Ok;
             }
 
             var currencyCode = GetString(body, "currency") ?? transaction.CurrencyCode;
-            var rateToPrimary = await GetCurrencyRateToPrimaryAsync(order, currencyCode, transaction.CurrencyRate);
+            var rateToPrimary = await GetCurrencyRateAsync(currencyCode, order, transaction.CurrencyRate);
             var amountPrimary = Math.Round(Przelewy24Amount.FromMinor(amount) / rateToPrimary, 2, MidpointRounding.AwayFromZero);
 
             await _transactionService.InsertRefundAsync(new Przelewy24Refund
@@ -111,8 +111,8 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                 TransactionId = transaction.Id,
                 OrderId = order.Id,
                 StoreId = order.StoreId,
-                RefundsUuid = Przelewy24TextHelper.Truncate(orderIdText, Przelewy24Defaults.RefundsUuidMaxLength) ?? Guid.NewGuid().ToString("D"),
-                P24OrderId = GetNumber(body, "orderId"),
+                RefundsUuid = Przelewy24TextHelper.Truncate(GetString(body, "refundsUuid"), Przelewy24Defaults.RefundsUuidMaxLength) ?? Guid.NewGuid().ToString("D"),
+                P24OrderId = GetLong(body, "orderId"),
                 SessionId = sessionId,
                 Amount = amount,
                 CurrencyCode = currencyCode,

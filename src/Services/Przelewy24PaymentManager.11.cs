@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
         #region Refund
 
         /// <inheritdoc />
-        public async Task<RefundPaymentResult> RefundOrderAsync(RefundPaymentRequest refundPaymentRequest)
+        public async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
         {
             var result = new RefundPaymentResult();
             var order = refundPaymentRequest.Order;
@@ -32,8 +32,8 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
             try
             {
                 //the refund is sent with the original currency and sessionId of the payment.
-                List<Przelewy24Transaction> ownTransactions = [.. await _przelewy24TransactionService.GetTransactionsByOrderIdAsync(order.Id),
-                    .. await _przelewy24TransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)];
+                List<Przelewy24Transaction> ownTransactions = [.. await _transactionService.GetTransactionsByOrderIdAsync(order.Id),
+                    .. await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)];
 
                 Przelewy24Transaction verified = ownTransactions.FirstOrDefault(t => t.Status == Przelewy24TransactionStatus.Verified);
 
@@ -67,13 +67,13 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                     return result;
                 }
 
-                Currency fallbackCurrency = await _currencyService.GetCurrencyByCodeAsync(currencyCode) ?? await GetPrimaryStoreCurrencyAsync();
+                Currency fallbackCurrency = await _currencyService.GetCurrencyByCodeAsync(currencyCode) ?? await GetPrimaryCurrencyAsync();
 
                 using (await Przelewy24OrderLock.LockAsync(order.OrderGuid, 30000))
                 {
                     //re-read the refunds inside the per-order lock - concurrent requests see the same data.
-                    IList<Przelewy24Refund> existingRefunds = await _przelewy24TransactionService.GetRefundsByOrderIdAsync(order.Id);
-                    long alreadyRefundedMinor = existingRefunds.Where(r => r.SessionId == refundSessionId && r.Status == Przelewy24RefundStatus.Confirmed).Sum(r => r.Amount);
+                    IList<Przelewy24Refund> existingRefunds = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
+                    long alreadyRefundedMinor = existingRefunds.Where(r => r.SessionId == refundSessionId && r.Status == Przelewy24RefundStatus.Completed).Sum(r => r.Amount);
                     long remaining = orderAmount - alreadyRefundedMinor;
 
                     //a full refund, or a partial one that reaches the order total, refunds the complete remaining balance.
@@ -87,9 +87,9 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                     }
                     else
                     {
-                        decimal currencyMultiplier = await GetCurrencyMultiplierAsync(order, currencyCode, currencyRate);
+                        decimal currencyMultiplier = await GetCurrencyRateAsync(currencyCode, order, currencyRate);
                         decimal exactMinor = refundPaymentRequest.AmountToRefund * currencyMultiplier;
-                        refundAmountMinor = Przelewy24Amount.ToMinor(await ConvertRefundAmountAsync(exactMinor, fallbackCurrency));
+                        refundAmountMinor = Przelewy24Amount.ToMinor(await RoundAmountAsync(exactMinor, fallbackCurrency));
                     }
 
                     if (refundAmountMinor <= 0 || refundAmountMinor > remaining)
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                     P24RefundResponse response;
                     try
                     {
-                        response = await _p24RestClient.RefundAsync(settings, refundRequest);
+                        response = await _apiClient.RefundAsync(settings, refundRequest);
                     }
                     catch (Przelewy24Exception ex)
                     {
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                         result.AddError(GetFriendlyError(item.Message));
                         return result;
                     }
-                    await _przelewy24TransactionService.InsertRefundAsync(new Przelewy24Refund
+                    await _transactionService.InsertRefundAsync(new Przelewy24Refund
                     {
                         TransactionId = verified?.Id ?? 0,
                         OrderId = order.Id,
@@ -168,7 +168,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                     //the final result is received from the refund notification
                     await SaveOrderNoteAsync(order, $"Przelewy24 refund request sent. RefundsUuid: {refundRequest.RefundsUuid}, amount: {Przelewy24Amount.Format(refundAmountMinor, currencyCode)}, " +
                         $"sessionId: {refundSessionId}, p24OrderId: {p24OrderId}. The final result will be received from the refund notification.", false, false);
-                    if (_logEnabled)
+                    if (_showDebugInfo)
                     {
                         await LogAsync($"Refund requested. order#{order.Id} p24 refund({refundSessionId} p24OrderId {p24OrderId}  amount {refundAmountMinor} {currencyCode}, all {refundAll}) RequestId {refundRequest.RequestId}  RefundsUuid {refundRequest.RefundsUuid}");
                     }
@@ -176,7 +176,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
             }
             catch (Exception ex)
             {
-                if (_logEnabled)
+                if (_showDebugInfo)
                 {
                     await LogAsync($"order#{order.Id} p24 refund FAILED: {ex.Message}");
                 }

@@ -22,7 +22,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -161,7 +160,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                         ? TimeSpan.FromMinutes(settings.TimeLimit + 60)
                         : TimeSpan.FromHours(24);
 
-                    if (transaction.Status == Przelewy24TransactionStatus.Created && now - transaction.CreatedOnUtc > limit)
+                    if (transaction.Status == Przelewy24TransactionStatus.Registered && now - transaction.CreatedOnUtc > limit)
                         transaction.Status = Przelewy24TransactionStatus.Expired;
 
                     await _transactionService.UpdateTransactionAsync(transaction);
@@ -271,31 +270,6 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         return $"{primary}, {await _localizationService.GetResourceAsync(Przelewy24Defaults.DescriptionCustomerResourceName)} {await _customerService.GetCustomerFullNameAsync(customer)}, {totalText}, (store: {storeId}, cs: {customer.CustomerGuid})";
     }
 
-    private async Task<P24RegisterTransactionRequest> BuildRegisterRequestAsync(Przelewy24PaymentSettings settings,
-        Przelewy24Transaction transaction, Address billingAddress, string customerEmail, Language language, Store store, string orderNumber, string returnUrl)
-    {
-        return new P24RegisterTransactionRequest
-        {
-            MerchantId = settings.MerchantId,
-            PosId = GetPosId(settings),
-            SessionId = transaction.SessionId,
-            Amount = transaction.AmountMinor,
-            Currency = transaction.CurrencyCode,
-            Description = transaction.Description,
-            Email = customerEmail,
-            Country = (await _countryService.GetCountryByIdAsync(billingAddress?.CountryId ?? 0))?.TwoLetterIsoCode ?? language.LanguageCulture[^2..].ToUpperInvariant(),
-            Language = language.LanguageCulture[..2].ToLowerInvariant(),
-            UrlReturn = returnUrl,
-            UrlStatus = GetNotificationUrl(),
-            Client = customerEmail.Trim(),
-            Address = billingAddress?.Address1 + " " + billingAddress?.Address2,
-            Zip = billingAddress?.ZipPostalCode,
-            City = billingAddress?.City,
-            TimeLimit = settings.TimeLimit,
-            OrderNumber = orderNumber
-        };
-    }
-
     private static P24CartItem CreateCartItem(Store store, string primaryName, string secondaryName, int quantity,
         long priceMinor, string productGtin)
     {
@@ -379,12 +353,12 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
     public virtual string GetNotificationUrl()
     {
-        return StoreBaseUrl() + Przelewy24Defaults.NotificationUrl;
+        return StoreBaseUrl() + Przelewy24Defaults.NotificationUrl.TrimStart('/');
     }
 
     public virtual string GetRefundNotificationUrl()
     {
-        return StoreBaseUrl() + Przelewy24Defaults.RefundNotificationUrl;
+        return StoreBaseUrl() + Przelewy24Defaults.RefundNotificationUrl.TrimStart('/');
     }
 
     public virtual string GetPaymentPageUrl(Przelewy24PaymentSettings settings, string token)
@@ -437,7 +411,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     /// <param name="settings">Plugin settings</param>
     /// <param name="primaryAmount">Amount in the primary store currency; when null the order total is used</param>
     /// <returns>Minor amount, charge currency and rate</returns>
-    public virtual async Task<(long amountMinor, Currency chargeCurrency, decimal rate)> GetOrderAmountAsync(Order order, Przelewy24PaymentSettings settings, decimal? primaryAmount = null)
+    public virtual async Task<(long Amount, Currency ChargeCurrency, decimal ClientRate)> GetOrderAmountAsync(Order order, Przelewy24PaymentSettings settings, decimal? primaryAmount = null)
     {
         ArgumentNullException.ThrowIfNull(order);
 

@@ -26,24 +26,6 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services;
 /// </summary>
 public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 {
-    protected readonly IPrzelewy24ApiClient _apiClient;
-    protected readonly ICustomerService _customerService;
-    protected readonly IGenericAttributeService _genericAttributeService;
-    protected readonly IProductService _productService;
-    protected readonly ICurrencyService _currencyService;
-    protected readonly IShoppingCartService _shoppingCartService;
-    protected readonly IOrderTotalCalculationService _orderTotalCalculationService;
-    protected readonly IOrderProcessingService _orderProcessingService;
-    protected readonly IPriceFormatter _priceFormatter;
-    protected readonly ILocalizationService _localizationService;
-    protected readonly IStaticCacheManager _staticCacheManager;
-    protected readonly IWorkContext _workContext;
-    protected readonly ILogger _logger;
-    protected readonly OrderSettings _orderSettings;
-    protected readonly ShippingSettings _shippingSettings;
-
-    private readonly bool _fileLogEnabled;
-
     public virtual async Task<IList<P24PaymentMethod>> GetCheckoutMethodsAsync(Przelewy24PaymentSettings settings, long amountMinor, string currencyCode, string lang)
     {
         // Fast path: no credentials → skip the API round-trip entirely
@@ -54,7 +36,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         try
         {
-            var cacheKey = PrepareCacheKey(
+            var cacheKey = PrepareMethodsCacheKey(
                 Przelewy24Defaults.MethodsCacheKey,
                 new object[]
                 {
@@ -85,9 +67,9 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                 .ThenBy(m => m.Name ?? string.Empty, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
-            if (_fileLogEnabled)
+            if (_showDebugInfo)
             {
-                await TraceAsync($"Methods load amount={Przelewy24Amount.Format(amountMinor, currencyCode)} lang={lang} ids={string.Join(",", filtered.Select(m => m.Id))}");
+                await WriteLogAsync($"Methods load amount={Przelewy24Amount.Format(amountMinor, currencyCode)} lang={lang} ids={string.Join(",", filtered.Select(m => m.Id))}");
             }
             return filtered;
         }
@@ -129,7 +111,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             var language = await GetLanguageAsync(languageId);
             var lang = Przelewy24LanguageHelper.MethodsLanguage(language?.LanguageCulture);
 
-            var cacheKey = PrepareCacheKey(
+            var cacheKey = PrepareMethodsCacheKey(
                 Przelewy24Defaults.MethodsCacheKey,
                 new object[]
                 {
@@ -161,7 +143,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         }
     }
 
-    public virtual (int? methodId, bool regulationAccepted) GetSelectionFromOrder(Order order)
+    public virtual (int? methodId, bool regulationAccept) GetSelectionFromOrder(Order order)
     {
         if (order == null || string.IsNullOrWhiteSpace(order.CustomValuesXml))
         {

@@ -21,7 +21,6 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 
@@ -46,34 +45,34 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         Store store, Przelewy24PaymentSettings settings)
     {
         settings ??= await LoadSettingsAsync(store.Id);
-        await ts
+        await _genericAttributeService
             .SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, store.Id);
 
-        var cartTotals = await tx.GetShoppingCartTotalAsync(cart);
-        var orderTotal = cartTotals.total;
+        var cartTotals = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
+        var orderTotal = cartTotals.shoppingCartTotal;
 
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
             throw new NopException(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.MissingOrderTotal));
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.MissingOrderTotal));
 
-        var language = await uj.GetWorkingLanguageAsync();
-        var workingCurrency = await uj.GetWorkingCurrencyAsync();
+        var language = await _workContext.GetWorkingLanguageAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
-        var currentCustomer = await uj.GetCurrentCustomerAsync();
+        var currentCustomer = await _workContext.GetCurrentCustomerAsync();
         if (currentCustomer != null && currentCustomer.Id == customer.Id)
         {
             if (language != null && currentCustomer.LanguageId != language.Id)
-                await uj.SetWorkingLanguageAsync(language);
+                await _workContext.SetWorkingLanguageAsync(language);
 
             if (workingCurrency != null && currentCustomer.CurrencyId != workingCurrency.Id)
-                await uj.SetWorkingCurrencyAsync(workingCurrency);
+                await _workContext.SetWorkingCurrencyAsync(workingCurrency);
         }
 
         var currency = await GetChargeCurrencyAsync(settings, workingCurrency);
         if (currency == null)
             throw new NopException(string.Format(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnsupportedCurrency),
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnsupportedCurrency),
                 workingCurrency?.CurrencyCode));
 
         var primaryCurrency = await GetPrimaryCurrencyAsync();
@@ -82,13 +81,13 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             chargeAmount = orderTotal.Value;
         else
             chargeAmount =
-                await tv.ConvertFromPrimaryStoreCurrencyAsync(orderTotal.Value, currency);
+                await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotal.Value, currency);
 
         var rate = currency.Id == primaryCurrency.Id || primaryCurrency.Rate <= decimal.Zero
             ? decimal.One
             : currency.Rate / primaryCurrency.Rate;
 
-        chargeAmount = await AddCurrencyConversionFeeAsync(chargeAmount, currency);
+        chargeAmount = await RoundAmountAsync(currency, chargeAmount);
 
         var currencyCode = currency.CurrencyCode.Trim().ToUpperInvariant();
         var quote = new Przelewy24CartQuote
@@ -98,20 +97,20 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             Currency = currency,
             CurrencyCode = currencyCode,
             Rate = rate,
-            Fingerprint = await ComputeCartFingerprintAsync(cart, customer, store.Id, orderTotal.Value,
+            Fingerprint = await GetCartVersionAsync(customer, store.Id, cart, orderTotal.Value,
                 currencyCode),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Language = Przelewy24LanguageHelper.Map(language?.LanguageCulture)
         };
 
-        var existing = await to.GetReusableAfterPaymentTransactionAsync(
+        var existing = await _transactionService.GetReusableAfterPaymentTransactionAsync(
             customer.Id, store.Id, quote.Fingerprint,
             DateTime.UtcNow.AddMinutes(-Przelewy24Defaults.OrderGuidReuseMinutes));
 
         if (existing != null)
         {
-            var existingOrder = await tu.GetOrderByGuidAsync(existing.OrderGuid);
+            var existingOrder = await _orderService.GetOrderByGuidAsync(existing.OrderGuid);
             if (existingOrder != null)
                 existing = null;
         }
@@ -119,7 +118,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         quote.OrderGuid = existing?.OrderGuid ?? Guid.NewGuid();
         quote.Reused = existing != null;
 
-        if (ae)
+        if (_showDebugInfo)
             await LogAsync(
                 $"Cart quote: customer={customer.Id} store={store.Id} order={orderTotal.Value} primary={primaryCurrency.CurrencyCode} charge={Przelewy24Amount.Format(quote.AmountMinor, currencyCode)} rate={rate} multi={settings.SupportMultiCurrency} language={quote.Language} fingerprint={quote.Fingerprint} orderGuid={quote.OrderGuid} reused={quote.Reused}");
 
@@ -137,7 +136,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     /// <param name="customer">The customer.</param>
     /// <param name="returnUrl">The return URL.</param>
     /// <returns>A task that represents the asynchronous operation.</returns>
-    public virtual async Task<(Przelewy24Transaction transaction, string paymentUrl)> RegisterForOrderAsync(
+    public virtual async Task<(Przelewy24Transaction Transaction, string RedirectUrl)> RegisterForOrderAsync(
         Order order, Customer customer, string returnUrl)
     {
         ArgumentNullException.ThrowIfNull(order, nameof(order));
@@ -145,18 +144,18 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         var settings = await LoadSettingsAsync(order.StoreId);
         if (!HasCredentials(settings))
             throw new NopException(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.CredentialsRequired));
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.CredentialsRequired));
 
         var (orderAmount, currency, rate) = await GetOrderAmountAsync(order, settings);
         if (currency == null || !IsCurrencySupported(settings, currency.CurrencyCode))
             throw new NopException(string.Format(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnsupportedCurrency),
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnsupportedCurrency),
                 currency?.CurrencyCode ?? order.CustomerCurrencyCode));
 
-        var billingAddress = await tp.GetAddressByIdAsync(order.BillingAddressId);
-        var language = await ResolveLanguageAsync(order.CustomerLanguageId);
-        var store = await uf.GetStoreByIdAsync(order.StoreId) ?? await uk.GetCurrentStoreAsync();
-        customer ??= await tr.GetCustomerByIdAsync(order.CustomerId);
+        var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
+        var language = await GetLanguageAsync(order.CustomerLanguageId);
+        var store = await _storeService.GetStoreByIdAsync(order.StoreId) ?? await _storeContext.GetCurrentStoreAsync();
+        customer ??= await _customerService.GetCustomerByIdAsync(order.CustomerId);
 
         var selection = GetSelectionFromOrder(order);
         int? method = selection.methodId;
@@ -171,7 +170,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             OrderGuid = order.OrderGuid,
             OrderId = order.Id,
             Mode = CreateOrderMode.BeforePayment,
-            SessionId = BuildSessionId(order.OrderGuid),
+            SessionId = GetCorrelationId(order.OrderGuid),
             Amount = orderAmount,
             CurrencyCode = currency.CurrencyCode.Trim().ToUpperInvariant(),
             CurrencyRate = rate,
@@ -183,22 +182,22 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             CurrencyId = currency.Id
         };
 
-        var request = await BuildRequestAsync(settings, transaction, billingAddress, customer?.Email, language,
-            store, order.CustomOrderNumber, returnUrl);
+        var request = await BuildRegisterRequestAsync(settings, transaction, billingAddress, customer?.Email,
+            order.CustomOrderNumber, returnUrl, store, language);
 
         if (settings.SendCart)
-            request.Cart = await BuildCartAsync(order, store, currency, rate);
+            request.Cart = await BuildOrderCartAsync(order, store, currency, rate);
 
-        if (ae)
+        if (_showDebugInfo)
             await LogAsync(
                 $"Register(order): order={order.Id} sessionId={transaction.SessionId} amount={Przelewy24Amount.Format(orderAmount, transaction.CurrencyCode)} method={method?.ToString() ?? "auto"} regulationAccept={transaction.RegulationAccept} cart={request.Cart?.Count ?? 0}");
 
         var paymentUrl = await RegisterAndResolvePaymentUrlAsync(settings, transaction, request);
 
-        order = await tu.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
         order.AuthorizationTransactionId = transaction.SessionId;
         order.AuthorizationTransactionResult = "Przelewy24 transaction";
-        await tu.UpdateOrderAsync(order);
+        await _orderService.UpdateOrderAsync(order);
 
         await SaveOrderNoteAsync(order,
             $"Przelewy24 transaction prepared. SessionId: {transaction.SessionId}, amount: {Przelewy24Amount.Format(transaction.Amount, transaction.CurrencyCode)}, method: {method?.ToString() ?? "default"}, registerTimeLimitMinutes: {request.TimeLimit}.");
@@ -217,7 +216,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     /// <param name="method">The method.</param>
     /// <param name="regulationAccept">The regulation accept.</param>
     /// <returns>A task that represents the asynchronous operation.</returns>
-    public virtual async Task<(Przelewy24Transaction transaction, string paymentUrl)> RegisterForCartAsync(
+    public virtual async Task<(Przelewy24Transaction Transaction, string RedirectUrl)> RegisterForCartAsync(
         Przelewy24CartQuote quote, IList<ShoppingCartItem> cart, Customer customer, Store store,
         string returnUrl, int? method, bool regulationAccept)
     {
@@ -225,18 +224,18 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         if (cart == null || !cart.Any())
             throw new NopException(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.MissingOrderTotal));
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.MissingOrderTotal));
 
         var settings = await LoadSettingsAsync(store.Id);
         if (!HasCredentials(settings))
             throw new NopException(
-                await ud.GetResourceAsync(Przelewy24Defaults.LocaleKeys.CredentialsRequired));
+                await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.CredentialsRequired));
 
         if (method.HasValue && !IsMethodEnabled(settings, method.Value))
             method = null;
 
-        var billingAddress = await tr.GetCustomerBillingAddressAsync(customer);
-        var language = await ResolveLanguageAsync(quote.LanguageId);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
+        var language = await GetLanguageAsync(quote.LanguageId);
         var transaction = new Przelewy24Transaction
         {
             StoreId = store.Id,
@@ -244,7 +243,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             OrderGuid = quote.OrderGuid,
             OrderId = 0,
             Mode = CreateOrderMode.AfterPayment,
-            SessionId = BuildSessionId(quote.OrderGuid),
+            SessionId = GetCorrelationId(quote.OrderGuid),
             Amount = quote.AmountMinor,
             CurrencyCode = quote.CurrencyCode,
             CurrencyRate = quote.Rate,
@@ -258,13 +257,13 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         };
 
         var customOrderNumber = quote.OrderGuid.ToString("N")[..8].ToUpperInvariant();
-        var request = await BuildRequestAsync(settings, transaction, billingAddress, customer.Email, language,
-            store, customOrderNumber, returnUrl);
+        var request = await BuildRegisterRequestAsync(settings, transaction, billingAddress, customer.Email,
+            customOrderNumber, returnUrl, store, language);
 
         if (settings.SendCart)
-            request.Cart = await BuildCartAsync(cart, customer, store, quote);
+            request.Cart = await BuildCartAsync(quote, cart, customer, store);
 
-        if (ae)
+        if (_showDebugInfo)
             await LogAsync(
                 $"Register(cart): customer={customer.Id} orderGuid={quote.OrderGuid} reused={quote.Reused} sessionId={transaction.SessionId} amount={Przelewy24Amount.Format(quote.AmountMinor, quote.CurrencyCode)} method={method?.ToString() ?? "auto"} regulationAccept={transaction.RegulationAccept} cart={request.Cart?.Count ?? 0}");
 
@@ -291,9 +290,9 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             return;
 
         if (error)
-            await um.ErrorAsync(note);
+            await _logger.ErrorAsync(note);
 
-        await tu.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,

@@ -16,9 +16,7 @@ using Nop.Services.Logging;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Shipping;
 using Nop.Services.Stores;
-using Nop.Web.Framework.Infrastructure;
 
 namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services;
 
@@ -35,7 +33,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         if (!shoppingCart.Any())
         {
             // Leave warning if the shopping cart is empty.
-            warnings.Add(await _localisationService.GetResourceAsync(Przelewy24Defaults.ResourceKey.CheckoutShoppingCartIsEmpty));
+            warnings.Add(await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.CheckoutShoppingCartIsEmpty));
         }
         else
         {
@@ -50,14 +48,14 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             // If the shopping cart total can't be calculated, leave warning and return empty order.
             if (!total.HasValue)
             {
-                warnings.Add(await _localisationService.GetResourceAsync(Przelewy24Defaults.ResourceKey.UnknownErrorOccurredInCheckout));
+                warnings.Add(await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnknownErrorOccurredInCheckout));
                 return null;
             }
             else
             {
                 // Calculate the fingerprint of the current cart content and totals.
-                var cartFingerprint = await GetCartFingerprintAsync(shoppingCart,
-                    _customer, _store.Id, total.Value, transaction.CurrencyCode);
+                var cartFingerprint = await GetCartVersionAsync(_customer,
+                    _store.Id, shoppingCart, total.Value, transaction.CurrencyCode);
 
                 // Compare the new fingerprint with the one saved along with the transaction.
                 // If they are not same then cart content or totals have changed.
@@ -80,7 +78,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
                 if (session is null)
                 {
-                    warnings.Add(await _localisationService.GetResourceAsync(Przelewy24Defaults.ResourceKey.PaymentProviderNotRespondingError));
+                    warnings.Add(await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.PaymentProviderNotRespondingError));
                     await _logger.WarningAsync($"{PluginLog.Message} GUID not found for transaction {transaction.SessionId}.");
                     return null;
                 }
@@ -98,7 +96,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                     catch (Exception exception)
                     {
                         // Leave warning with the exception message.
-                        var message = await _localisationService.GetResourceAsync(Przelewy24Defaults.ResourceKey.UnknownErrorOccurredInCheckout);
+                        var message = await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.UnknownErrorOccurredInCheckout);
                         warnings.Add(string.Format(message, exception.InnerException?.Message ?? exception.Message));
                         return null;
                     }
@@ -112,7 +110,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                     if (!placeOrderResult.Success || placeOrderResult.PlacedOrder is null)
                     {
                         // Prepare information message and add errors from Nop.
-                        var message = await _localisationService.GetResourceAsync(Przelewy24Defaults.ResourceKey.PaymentProviderNotRespondingError);
+                        var message = await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.PaymentProviderNotRespondingError);
                         warnings.Add(message);
                         foreach (var error in placeOrderResult.Errors)
                             warnings.Add(error);
@@ -146,10 +144,10 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                             }
 
                             // Check debug mode and prepare debug in this case.
-                            if (_debugMode)
+                            if (_showDebugInfo)
                             {
                                 // Add some log debugging information about the placed order.
-                                await DebugAsync(
+                                await WriteLogAsync(
                                     $"{PluginLog.Message} Place order completed with order Id={order.Id} " +
                                     $"and custom order number={order.CustomOrderNumber}, order GUID={transaction.OrderGuid}, " +
                                     $"session={transaction.SessionId}, orderTotal={order.OrderTotal} " +

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Data;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Domain.Api;
-using MelveVo.Plugin.Payments.Przelewy24Payment.Domain.Recurring;
 using MelveVo.Plugin.Payments.Przelewy24Payment.Helpers;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Directory;

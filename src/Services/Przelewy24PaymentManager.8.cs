@@ -78,17 +78,17 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     /// </summary>
     public async Task NotifyRefundProcessedAsync(Przelewy24Refund refund, bool completed, string source, long amount)
     {
-        if (refund.Status != Przelewy24RefundStatus.Pending)
+        if (refund.Status != Przelewy24RefundStatus.Requested)
             return;
 
         var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
 
-        refund.Status = completed ? Przelewy24RefundStatus.Refunded : Przelewy24RefundStatus.Failed;
+        refund.Status = completed ? Przelewy24RefundStatus.Completed : Przelewy24RefundStatus.Rejected;
         refund.Message = completed
             ? $"Zwrot potwierdzony przez Przelewy24 - {source}."
             : $"Zwrot odrzucony przez Przelewy24 - nie zgadza się suma albo waluta - {source}.";
 
-        await _przelewy24PaymentService.UpdateRefundAsync(refund);
+        await _transactionService.UpdateRefundAsync(refund);
 
         if (order is null)
             return;

@@ -34,7 +34,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         if (customer == null || customer.Deleted)
         {
-            warnings.Add(string.Format(await _localizationService.GetResourceAsync(LocalizationResources.Customer), transaction.CustomerId));
+            warnings.Add(string.Format(await _localizationService.GetResourceAsync(Przelewy24Defaults.LocaleKeys.Customer), transaction.CustomerId));
             return (null, warnings, false);
         }
 
@@ -42,24 +42,15 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         var cartChanged = false;
 
-        order = await WithWorkingLanguageAndCurrencyAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
+        order = await ExecuteAsCustomerAsync(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
         {
-            var result = await PlaceOrderAsync(transaction, customer, store, warnings);
-            cartChanged = result.CartChanged;
-            return result.Order;
+            (_customer, _store) = (customer, store);
+            var result = await PlaceOrderAsync(transaction, warnings);
+            cartChanged = _cartChanged;
+            return result;
         });
 
         return (order, warnings, cartChanged);
-    }
-
-    private async Task<Language> GetLanguageAsync(int languageId)
-    {
-        Language language = null;
-
-        if (languageId > 0)
-            language = await _languageService.GetLanguageByIdAsync(languageId);
-
-        return language ?? await _workContext.GetWorkingLanguageAsync();
     }
 
     private async Task<Order> FindOrderAsync(Przelewy24Transaction transaction)
@@ -107,14 +98,14 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             amount *= currencyRate;
         }
 
-        var amountInCurrency = await ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
+        var amountInCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
 
         return Przelewy24Amount.ToMinor(amountInCurrency);
     }
 
     private async Task WriteLogAsync(string message)
     {
-        if (_logApiErrors && _logger != null)
-            await _logger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 }

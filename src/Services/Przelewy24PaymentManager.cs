@@ -18,7 +18,6 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -66,7 +65,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     private readonly OrderSettings _orderSettings;
     private readonly ShippingSettings _shippingSettings;
     private readonly ShoppingCartSettings _shoppingCartSettings;
-    private readonly bool _isDebug;
+    private readonly bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
@@ -266,7 +265,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
         var result = await ProcessConfirmedPaymentAsync(transaction, data, "Notification");
 
         // Respond OK whatever the confirmation state; errors propagate as exceptions
-        if (_isDebug)
+        if (_showDebugInfo)
             await LogAsync($"Notification for session {sessionId} confirmed, overall state: {result.State}, order {result.Order?.Id}");
 
         return Przelewy24NotificationResult.Ok;

@@ -110,7 +110,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
             if (customerId <= 0 || string.IsNullOrWhiteSpace(fingerprint))
                 return null;
 
-            var modeId = (int)Przelewy24PaymentMode.AfterPayment;
+            var modeId = (int)CreateOrderMode.AfterPayment;
             var statusId = (int)Przelewy24TransactionStatus.Registered;
 
             return await _transactionRepository.Table
