@@ -140,6 +140,9 @@ EngineContext.Create(app.Services);
 foreach (var assembly in pluginAssemblies)
     NameCompatibilityManager.Register(assembly);
 
+//behind a proxy (setting Hosting:UseProxy) the client address comes from X-Forwarded-For, as the shop's hosting option does
+if (configuration.GetValue<bool>("Hosting:UseProxy"))
+    app.UseForwardedHeaders(new ForwardedHeadersOptions { ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor });
 app.UseRouting();
 app.UseSession();
 foreach (var startup in startups)
