@@ -75,6 +75,15 @@ public static class SandboxExtensions
         }
     }
 
+    internal static async Task<(SandboxAccount Account, JObject Body, IResult Error)> ReadAuthenticated(HttpContext ctx, SandboxStore store)
+    {
+        var account = store.Authenticate(ctx);
+        if (account == null)
+            return (null, null, Unauthorized());
+        var body = await ReadBody(ctx);
+        return body == null ? (account, null, Error(400, "Invalid JSON body")) : (account, body, null);
+    }
+
     internal static string Str(JObject o, string key) =>
         o[key] is JValue { Type: JTokenType.String or JTokenType.Integer or JTokenType.Float } v ? v.ToString(CultureInfo.InvariantCulture) : null;
 
@@ -145,12 +154,9 @@ public static class SandboxExtensions
 
     private static async Task<IResult> Register(HttpContext ctx, SandboxStore store)
     {
-        var account = store.Authenticate(ctx);
-        if (account == null)
-            return Unauthorized();
-        var body = await ReadBody(ctx);
-        if (body == null)
-            return Error(400, "Invalid JSON body");
+        var (account, body, error) = await ReadAuthenticated(ctx, store);
+        if (error != null)
+            return error;
 
         var sessionId = Str(body, "sessionId");
         var amount = Long(body, "amount");
@@ -220,12 +226,9 @@ public static class SandboxExtensions
 
     private static async Task<IResult> Verify(HttpContext ctx, SandboxStore store)
     {
-        var account = store.Authenticate(ctx);
-        if (account == null)
-            return Unauthorized();
-        var body = await ReadBody(ctx);
-        if (body == null)
-            return Error(400, "Invalid JSON body");
+        var (account, body, error) = await ReadAuthenticated(ctx, store);
+        if (error != null)
+            return error;
         var sessionId = Str(body, "sessionId");
         var orderId = Long(body, "orderId");
         var amount = Long(body, "amount");

@@ -10,12 +10,9 @@ internal static class SandboxRefunds
 {
     public static async Task<IResult> Refund(HttpContext ctx, SandboxStore store)
     {
-        var account = store.Authenticate(ctx);
-        if (account == null)
-            return Unauthorized();
-        var body = await ReadBody(ctx);
-        if (body == null)
-            return Error(400, "Invalid JSON body");
+        var (account, body, error) = await ReadAuthenticated(ctx, store);
+        if (error != null)
+            return error;
         var requestId = Str(body, "requestId");
         var refundsUuid = Str(body, "refundsUuid");
         var urlStatus = Str(body, "urlStatus");
