@@ -235,9 +235,9 @@ public static class Przelewy24Defaults
     /// <summary>
     /// Gets the store-scoped lock key used by the return/notification flows to wait
     /// for the background task's order-create to commit before doing a second
-    /// status read. Scoped per store so multi-store deployments don't serialize.
+    /// status read. Scoped per order ({0}: order guid) so confirmations of other orders don't serialize.
     /// </summary>
-    public static string CreateOrderLockKey => "MelveVo.P24.CreateOrder";
+    public static string CreateOrderLockKey => "MelveVo.P24.CreateOrder.{0}";
 
     /// <summary>
     /// Gets the timeout (seconds) on the order-create lock. Must cover the average
