@@ -125,7 +125,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             order = await _orderService.GetOrderByIdAsync(order.Id);
             var amountText = Przelewy24Amount.Format(amount, currencyCode);
 
-            if (Math.Abs(order.OrderTotal - order.RefundedAmount - amountPrimary) < 0.01m && _orderProcessingService.CanRefundOffline(order))
+            if (Math.Abs(order.OrderTotal - order.RefundedAmount - amountPrimary) < 0.01m / rateToPrimary && _orderProcessingService.CanRefundOffline(order))
             {
                 await _orderProcessingService.RefundOfflineAsync(order);
                 await SaveOrderNoteAsync(order, $"Przelewy24 refund registered, sessionId={sessionId}, amount={amountText}.", false, false);
