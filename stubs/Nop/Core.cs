@@ -185,8 +185,6 @@ namespace Nop.Core.Caching
         Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
         Task<T> GetAsync<T>(CacheKey key, Func<T> acquire);
         Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
-        Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
     }
 
     public interface ILocker
@@ -198,7 +196,6 @@ namespace Nop.Core.Caching
     public class MemoryCacheManager : IStaticCacheManager, ILocker
     {
         private readonly IMemoryCache _memoryCache;
-        private readonly ConcurrentDictionary<string, byte> _keys = new();
         private readonly ConcurrentDictionary<string, DateTime> _locks = new();
 
         public MemoryCacheManager(IMemoryCache memoryCache) => _memoryCache = memoryCache;
@@ -225,10 +222,7 @@ namespace Nop.Core.Caching
                 return value;
             value = await acquire();
             if (value != null)
-            {
                 _memoryCache.Set(key.Key, value, TimeSpan.FromMinutes(key.CacheTime));
-                _keys.TryAdd(key.Key, 0);
-            }
             return value;
         }
 
@@ -236,25 +230,9 @@ namespace Nop.Core.Caching
 
         public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
-            var key = PrepareKey(cacheKey, cacheKeyParameters).Key;
-            _memoryCache.Remove(key);
-            _keys.TryRemove(key, out _);
+            _memoryCache.Remove(PrepareKey(cacheKey, cacheKeyParameters).Key);
             return Task.CompletedTask;
         }
-
-        public Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
-        {
-            if (prefixParameters?.Any() == true)
-                prefix = string.Format(prefix, prefixParameters.Select(KeyParameter).ToArray());
-            foreach (var key in _keys.Keys.Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
-            {
-                _memoryCache.Remove(key);
-                _keys.TryRemove(key, out _);
-            }
-            return Task.CompletedTask;
-        }
-
-        public Task ClearAsync() => RemoveByPrefixAsync("");
 
         public async Task<bool> PerformActionWithLockAsync(string resource, TimeSpan expirationTime, Func<Task> action)
         {

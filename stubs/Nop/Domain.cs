@@ -137,11 +137,6 @@ namespace Nop.Core.Domain.Localization
         public string ResourceName { get; set; }
         public string ResourceValue { get; set; }
     }
-
-    public class LocalizationSettings : ISettings
-    {
-        public bool SeoFriendlyUrlsForLanguagesEnabled { get; set; }
-    }
 }
 
 namespace Nop.Core.Domain.Logging

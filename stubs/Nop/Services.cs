@@ -293,7 +293,6 @@ namespace Nop.Services.Directory
     {
         Task<Currency> GetCurrencyByIdAsync(int currencyId);
         Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
-        Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false);
         Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrency);
     }
 
@@ -318,9 +317,6 @@ namespace Nop.Services.Directory
 
         public Task<Currency> GetCurrencyByCodeAsync(string currencyCode) =>
             Task.FromResult(_data.Currencies.Where(c => c.CurrencyCode.Equals(currencyCode?.Trim(), StringComparison.OrdinalIgnoreCase)).FirstOrDefault());
-
-        public Task<IList<Currency>> GetAllCurrenciesAsync(bool showHidden = false) =>
-            Task.FromResult<IList<Currency>>(_data.Currencies.Where(c => showHidden || c.Published).OrderBy(c => c.DisplayOrder).ToList());
 
         public async Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrency)
         {
@@ -527,7 +523,6 @@ namespace Nop.Services.ScheduleTasks
         Task<ScheduleTask> GetTaskByTypeAsync(string type);
         Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false);
         Task InsertTaskAsync(ScheduleTask task);
-        Task UpdateTaskAsync(ScheduleTask task);
         Task DeleteTaskAsync(ScheduleTask task);
     }
 
@@ -547,8 +542,6 @@ namespace Nop.Services.ScheduleTasks
             _data.ScheduleTasks.Insert(task);
             return Task.CompletedTask;
         }
-
-        public Task UpdateTaskAsync(ScheduleTask task) => Task.CompletedTask;
 
         public Task DeleteTaskAsync(ScheduleTask task)
         {
@@ -574,7 +567,6 @@ namespace Nop.Services.Stores
     public interface IStoreService
     {
         Task<Store> GetStoreByIdAsync(int storeId);
-        Task<IList<Store>> GetAllStoresAsync();
     }
 
     public class StoreService : IStoreService
@@ -582,7 +574,6 @@ namespace Nop.Services.Stores
         private readonly HostData _data;
         public StoreService(HostData data) => _data = data;
         public Task<Store> GetStoreByIdAsync(int storeId) => Task.FromResult(_data.Stores.GetById(storeId));
-        public Task<IList<Store>> GetAllStoresAsync() => Task.FromResult<IList<Store>>(_data.Stores.All().OrderBy(s => s.DisplayOrder).ToList());
     }
 }
 

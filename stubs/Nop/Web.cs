@@ -180,11 +180,7 @@ namespace Nop.Web.Framework.Models
         public Dictionary<string, string> CustomProperties { get; set; } = new();
     }
 
-    public interface ILocalizedModel
-    {
-    }
-
-    public interface ILocalizedModel<TLocalizedModel> : ILocalizedModel
+    public interface ILocalizedModel<TLocalizedModel>
     {
         IList<TLocalizedModel> Locales { get; set; }
     }
@@ -321,8 +317,8 @@ namespace Nop.Web.Framework.Mvc.Routing
     public abstract class BaseRouteProvider
     {
         /// <summary>
-        /// The language segment of public routes: the stand-in host keeps languages out of its urls
-        /// (LocalizationSettings.SeoFriendlyUrlsForLanguagesEnabled off), so the pattern is empty.
+        /// The language segment of public routes: the stand-in host keeps languages out of its urls,
+        /// so the pattern is empty.
         /// </summary>
         protected string GetLanguageRoutePattern() => string.Empty;
     }
