@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Http;
 using Nop.Services;
@@ -93,11 +94,32 @@ public class HostFactory : WebApplicationFactory<Program>
     public async Task<string> PayAtGatewayAsync(string token, string action = "pay", bool notify = true) =>
         (await Browser().GetAsync($"/p24sandbox/trnRequest/{token}?action={action}{(notify ? "" : "&notify=0")}")).Headers.Location!.ToString();
 
+    /// <summary>Holds the plug-in's database locked, as another writer does for a moment, until disposed.</summary>
+    public IDisposable LockDatabase()
+    {
+        var connection = new SqliteConnection($"Data Source={_database};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "BEGIN EXCLUSIVE";
+        command.ExecuteNonQuery();
+        return connection;
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         foreach (var file in new[] { _database, _database + "-wal", _database + "-shm" })
             if (File.Exists(file))
                 File.Delete(file);
+    }
+}
+
+/// <summary>The example host whose plug-in database gives up after one second, not thirty, while it is locked.</summary>
+public class BusyDatabaseHostFactory : HostFactory
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("PluginData:ConnectionString", $"Data Source={DatabaseFile};Pooling=False;Default Timeout=1");
     }
 }

@@ -355,6 +355,24 @@ public class PaymentTests : IClassFixture<HostFactory>
         }
     }
 
+    public class BusyDatabase(BusyDatabaseHostFactory host) : IClassFixture<BusyDatabaseHostFactory>
+    {
+        [Fact]
+        public async Task Notification_that_fails_on_a_locked_database_is_answered_500_and_its_repeat_marks_the_order_paid()
+        {
+            await host.ConfigureAsync();
+            var (token, _) = await HostFactory.CheckoutBeforePaymentAsync(await CustomerAsync(host, 1, "PLN", 1));
+            var order = host.Data.Orders.Where(o => o.CustomerId == 1).Last();
+            using (host.LockDatabase())
+                await host.PayAtGatewayAsync(token);
+            var gateway = await GatewayOfTokenAsync(host, token);
+            Assert.Equal(500, (int)gateway["notifyStatusCode"]);
+            Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
+            Assert.Equal(200, await NotifyAsync(host, Notification(gateway)));
+            Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
+        }
+    }
+
     // ---- notification address check ----
 
     /// <summary>Test only: sets the request's client address from a header.</summary>

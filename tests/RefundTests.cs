@@ -15,13 +15,13 @@ using Nop.Core.Domain.Payments;
 namespace Przelewy24.Tests;
 
 /// <summary>J13 refunds from the admin, J14 refund notifications, J15 reconciliation and the refund amount rules, through the host.</summary>
-public class RefundTests : IClassFixture<HostFactory>
+public class RefundTests : IClassFixture<BusyDatabaseHostFactory>
 {
     private const string RefundNotificationUrl = "http://localhost/Plugins/PaymentPrzelewy24/RefundNotification";
     private const int Requested = 0, Completed = 10, Rejected = 20;
     private readonly HostFactory _host;
 
-    public RefundTests(HostFactory host) => _host = host;
+    public RefundTests(BusyDatabaseHostFactory host) => _host = host;
 
     private record RefundRow(string Uuid, string RequestId, string SessionId, long Amount, string Currency, decimal AmountPrimary, int Status, string Message);
 
@@ -188,6 +188,18 @@ public class RefundTests : IClassFixture<HostFactory>
         Assert.Contains(Notes(order.Id), n => n.StartsWith($"Przelewy24 - zwrot {twenty.Uuid} w kwocie 20.00 PLN został odrzucony przez Przelewy24"));
         Assert.Equal((PaymentStatus.PartiallyRefunded, 30m), (order.PaymentStatus, order.RefundedAmount));
         Assert.DoesNotContain(Notes(order.Id), n => Regex.IsMatch(n, "marked as (partially )?refunded"));
+    }
+
+    [Fact]
+    public async Task Refund_notification_that_fails_on_a_locked_database_is_answered_500_and_the_refund_stays_requested()
+    {
+        await _host.ConfigureAsync();
+        var (order, _) = await OrderAsync();
+        await RefundAsync(order.Id, 10m);
+        var uuid = Refunds(order.Id)[0].Uuid;
+        using (_host.LockDatabase())
+            Assert.Equal(500, (int)(await OperatorAsync($"refunds/{uuid}/complete"))["notified"]!);
+        Assert.Equal(Requested, Assert.Single(Refunds(order.Id)).Status);
     }
 
     [Fact]

@@ -630,6 +630,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             {
                 await _logger.ErrorAsync($"Notification sessionId {body[Przelewy24Defaults.NotificationRequestIdField]}: {ex.Message}", ex, null);
                 await LogDebugAsync($"Notification error: {ex.Message}");
+                return StatusCode((int)HttpStatusCode.InternalServerError);
             }
 
             return Ok();
@@ -681,7 +682,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
                 await LogDebugAsync($"RefundNotification error: {ex.Message}");
             }
 
-            return Ok();
+            return StatusCode((int)HttpStatusCode.InternalServerError);
         }
         #endregion
     }
