@@ -143,6 +143,16 @@ public class PaymentTests : IClassFixture<HostFactory>
         Assert.Equal("288.90", await TotalAsync(2)); //249.00 + 15.00 shipping + 10% of the items
     }
 
+    [Fact]
+    public async Task Payment_methods_come_back_once_the_gateway_answers_again()
+    {
+        await _host.ConfigureAsync(("ShowPaymentMethods", "true"), ("ApiKey", "wrong-key"));
+        var customer = await CustomerAsync(_host, 1, "PLN", 2, 3);
+        Assert.DoesNotContain("p24_method", await customer.GetStringAsync("/Shop/PaymentInfo"));
+        await _host.ConfigureAsync(("ShowPaymentMethods", "true"));
+        Assert.Contains("name=\"p24_method\" value=\"181\"", await customer.GetStringAsync("/Shop/PaymentInfo"));
+    }
+
     public class Unconfigured(HostFactory host) : IClassFixture<HostFactory>
     {
         [Fact]

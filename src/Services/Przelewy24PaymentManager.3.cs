@@ -57,7 +57,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                 catch (Exception fetchError)
                 {
                     await _logger.WarningAsync($"Przelewy24: LSTR not loaded, falling back to default PostBr icon: {fetchError.Message}", fetchError);
-                    return new List<P24PaymentMethod>();
+                    throw;
                 }
             });
 
@@ -131,7 +131,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                 catch (Exception fetchError)
                 {
                     await _logger.WarningAsync($"Przelewy24: LSTR not loaded, falling back to default PostBr icon: {fetchError.Message}", fetchError);
-                    return new List<P24PaymentMethod>();
+                    throw;
                 }
             });
 
