@@ -131,21 +131,15 @@ public class RefundTests : IClassFixture<BusyDatabaseHostFactory>
     }
 
     [Fact]
-    public async Task The_rest_is_the_registered_amount_minus_completed_refunds_only()
+    public async Task The_rest_is_the_registered_amount_minus_requested_and_completed_refunds()
     {
         await _host.ConfigureAsync();
         var (order, session) = await OrderAsync();
         var total = Minor(order.OrderTotal);
         foreach (var amount in new[] { 30m, 40m })
             await RefundAsync(order.Id, amount);
-        var (thirty, forty) = (Refunds(order.Id)[0], Refunds(order.Id)[1]);
-        await OperatorAsync($"refunds/{forty.Uuid}/reject");
-        //30.00 is still pending: the rest asks for the whole payment, which the gateway refuses
-        Assert.StartsWith("Przelewy24 refused the refund: ", await RefundAsync(order.Id, order.OrderTotal - 70m));
-        Assert.Equal(2, Refunds(order.Id).Count);
-
-        //once 30.00 is completed the rest is the payment less 30.00, although the host counts the rejected 40.00 as refunded
-        await OperatorAsync($"refunds/{thirty.Uuid}/complete");
+        await OperatorAsync($"refunds/{Refunds(order.Id)[1].Uuid}/reject");
+        //30.00 is still pending: the rest is the payment less 30.00, although the host counts the rejected 40.00 as refunded
         Assert.Equal("", await RefundAsync(order.Id, order.OrderTotal - 70m));
         var rest = Refunds(order.Id)[2];
         Assert.Equal((session, total - 3000, Requested), (rest.SessionId, rest.Amount, rest.Status));

@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                 {
                     //re-read the refunds inside the per-order lock - concurrent requests see the same data.
                     IList<Przelewy24Refund> existingRefunds = await _transactionService.GetRefundsByOrderIdAsync(order.Id);
-                    long alreadyRefundedMinor = existingRefunds.Where(r => r.SessionId == refundSessionId && r.Status == Przelewy24RefundStatus.Completed).Sum(r => r.Amount);
+                    long alreadyRefundedMinor = existingRefunds.Where(r => r.SessionId == refundSessionId && r.Status != Przelewy24RefundStatus.Rejected).Sum(r => r.Amount);
                     long remaining = orderAmount - alreadyRefundedMinor;
 
                     //a full refund, or a partial one that reaches the order total, refunds the complete remaining balance.
