@@ -77,4 +77,19 @@ public class HelperRuleTests
         Assert.NotEqual(first, Compute(1, 100m, "EUR"));
         Assert.NotEqual(first, Compute(1, 100m, shippingAddress: 6));
     }
+
+    [Fact]
+    public async Task Order_lock_stays_exclusive_after_a_waiter_gave_up()
+    {
+        var order = Guid.NewGuid();
+        var first = await Przelewy24OrderLock.LockAsync(order);
+        var gaveUp = await Przelewy24OrderLock.LockAsync(order, 10);
+        first.Dispose();
+        var second = await Przelewy24OrderLock.LockAsync(order);
+        gaveUp.Dispose();
+        var third = Przelewy24OrderLock.LockAsync(order);
+        Assert.False(third.IsCompleted);
+        second.Dispose();
+        (await third).Dispose();
+    }
 }

@@ -8,9 +8,19 @@ public static class Przelewy24OrderLock
 
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = survivors.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
-        var acquired = await semaphore.WaitAsync(timeoutMs);
-        return new Lease(orderGuid, semaphore, acquired);
+        while (true)
+        {
+            var semaphore = survivors.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            var acquired = await semaphore.WaitAsync(timeoutMs);
+            lock (survivors)
+            {
+                //a holder that released meanwhile may have removed this semaphore from the map: take the mapped one
+                if (!acquired || (survivors.TryGetValue(orderGuid, out var current) && current == semaphore))
+                    return new Lease(orderGuid, semaphore, acquired);
+            }
+
+            semaphore.Release();
+        }
     }
 
     private sealed class Lease : IDisposable
@@ -36,8 +46,9 @@ public static class Przelewy24OrderLock
             if (acquired)
                 semaphore.Release();
 
-            if (semaphore.CurrentCount == 1)
-                survivors.TryRemove(orderGuid, out _);
+            lock (survivors)
+                if (semaphore.CurrentCount == 1)
+                    survivors.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(orderGuid, semaphore));
         }
     }
 }
