@@ -264,7 +264,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         var currency = await _currencyService.GetCurrencyByCodeAsync(currencyCode);
         var totalText = await _orderTotalCalculationService.IsFreeShippingAsync(cart)
-            ? await _localizationService.GetResourceAsync("Plugins.Payments.Przelewy24.ShippingFree")
+            ? $"{await _localizationService.GetResourceAsync(Przelewy24Defaults.DescriptionSaleResourceName)} {await _priceFormatter.FormatPriceAsync(orderTotal, true, currency)}, {await _localizationService.GetResourceAsync("Plugins.Payments.Przelewy24.ShippingFree")}"
             : $"{await _localizationService.GetResourceAsync(Przelewy24Defaults.DescriptionSaleResourceName)} {await _priceFormatter.FormatPriceAsync(orderTotal, true, currency)}";
 
         return $"{primary}, {await _localizationService.GetResourceAsync(Przelewy24Defaults.DescriptionCustomerResourceName)} {await _customerService.GetCustomerFullNameAsync(customer)}, {totalText}, (store: {storeId}, cs: {customer.CustomerGuid})";

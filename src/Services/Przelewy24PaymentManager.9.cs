@@ -98,7 +98,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             amount *= currencyRate;
         }
 
-        var amountInCurrency = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(amount, currency);
+        var amountInCurrency = await RoundAmountAsync(amount, currency);
 
         return Przelewy24Amount.ToMinor(amountInCurrency);
     }
