@@ -36,7 +36,7 @@ public class Przelewy24PaymentViewComponent : NopViewComponent
     private readonly OrderSettings _orderSettings;
     private readonly TestDataPlugin _testDataPlugin;
 
-    private readonly bool _debugResult;
+    private readonly bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
@@ -73,7 +73,7 @@ public class Przelewy24PaymentViewComponent : NopViewComponent
         _orderSettings = orderSettings;
         _testDataPlugin = vsn;
 
-        _debugResult = przelewy24PaymentSettings.showDebugInfo;
+        _showDebugInfo = przelewy24PaymentSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
 
@@ -83,7 +83,7 @@ public class Przelewy24PaymentViewComponent : NopViewComponent
 
     async Task LogAsync(string message)
     {
-        if (_debugResult && _zendatraLogger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
             await _zendatraLogger.LogMessageAsync(message);
         }
@@ -212,9 +212,9 @@ public class Przelewy24PaymentViewComponent : NopViewComponent
             model.ExternalCheckoutPlugin = true;
         }
 
-        if (_debugResult)
+        if (_showDebugInfo)
         {
-            await this.LogAsync($"{Przelewy24Defaults.LogPrefix} InvokeAsync: hookName={hookName}, mode={settings.CreateOrderMode}, startUrl={model.StartPaymentUrl}, orderTotal={orderTotal}, methods={model.Methods.Count}, acceptTerms={model.ShowP24Terms}, tos={model.TermsOfServiceRequired}");
+            await LogAsync($"{Przelewy24Defaults.LogPrefix} InvokeAsync: hookName={hookName}, mode={settings.CreateOrderMode}, startUrl={model.StartPaymentUrl}, orderTotal={orderTotal}, methods={model.Methods.Count}, acceptTerms={model.ShowP24Terms}, tos={model.TermsOfServiceRequired}");
         }
 
         return await ViewAsync(viewPath, model);

@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
         private readonly ILogger _logger;
         private readonly OrderSettings _orderSettings;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger _fnsLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
         #endregion
 
         #region Ctor
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             ILogger logger,
             OrderSettings orderSettings,
             Przelewy24PaymentSettings przelewy24PaymentSettings,
-            ZENDATRALogger fnsLogger)
+            ZENDATRALogger zendatraLogger)
         {
             this._przelewy24PaymentManager = przelewy24PaymentManager;
             this._transactionService = transactionService;
@@ -74,7 +74,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             this._logger = logger;
             this._orderSettings = orderSettings;
             this._showDebugInfo = przelewy24PaymentSettings.showDebugInfo;
-            this._fnsLogger = fnsLogger;
+            this._zendatraLogger = zendatraLogger;
         }
         #endregion
 
@@ -83,12 +83,12 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
         #region Utilities
         private async Task LogDebugAsync(string message)
         {
-            if (!_showDebugInfo || _fnsLogger == null)
+            if (!_showDebugInfo || _zendatraLogger == null)
             {
                 return;
             }
 
-            await _fnsLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task<bool> IsPaymentMethodActiveAsync()
@@ -340,7 +340,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
                     }
                 }
 
-                string url = (await _przelewy24PaymentManager.RegisterForOrderAsync(order, customer, GetReturnHandlerUrl(customer.CustomerGuid, order.OrderGuid))).Item2;
+                string url = (await _przelewy24PaymentManager.RegisterForOrderAsync(order, customer, GetReturnHandlerUrl(customer.CustomerGuid, order.OrderGuid))).RedirectUrl;
 
                 if (_showDebugInfo)
                 {
@@ -409,11 +409,11 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             {
                 var quote = await _przelewy24PaymentManager.BuildCartQuoteAsync(cart, customer, store, settings);
 
-                (var reg, var paymentUrl) = await _przelewy24PaymentManager.RegisterForCartAsync(quote, cart, customer, store, GetReturnHandlerUrl(customer.CustomerGuid, quote.OrderGuid), method, regulationAccept);
+                (var transaction, var paymentUrl) = await _przelewy24PaymentManager.RegisterForCartAsync(quote, cart, customer, store, GetReturnHandlerUrl(customer.CustomerGuid, quote.OrderGuid), method, regulationAccept);
 
                 if (_showDebugInfo)
                 {
-                    await LogDebugAsync($"StartPayment customer { customer.Id } order {quote.OrderGuid } reused {quote.Reused} method {method} regAccept {regulationAccept} session {reg.SessionId} url {paymentUrl}");
+                    await LogDebugAsync($"StartPayment customer { customer.Id } order {quote.OrderGuid } reused {quote.Reused} method {method} regAccept {regulationAccept} session {transaction.SessionId} url {paymentUrl}");
                 }
 
                 return RedirectJson(paymentUrl);
@@ -421,8 +421,8 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             catch (Przelewy24Exception ex)
             {
                 await _logger.ErrorAsync($"StartPayment customer { customer.Id }: { ex.Message}", ex, null);
-                string reg = await _localizationService.GetResourceAsync(Przelewy24Defaults.PaymentSystemErrorResource);
-                return ErrorJson(string.Format(reg, ex.Message));
+                string message = await _localizationService.GetResourceAsync(Przelewy24Defaults.PaymentSystemErrorResource);
+                return ErrorJson(string.Format(message, ex.Message));
             }
             catch (NopException ex)
             {
@@ -432,8 +432,8 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
             catch (Exception ex)
             {
                 await _logger.ErrorAsync($"StartPayment customer { customer.Id }: { ex.Message}", ex, null);
-                string reg = await _localizationService.GetResourceAsync(Przelewy24Defaults.RedirectionFailedResource);
-                return ErrorJson(string.Format(reg, ex.Message));
+                string message = await _localizationService.GetResourceAsync(Przelewy24Defaults.RedirectionFailedResource);
+                return ErrorJson(string.Format(message, ex.Message));
             }
         }
 
@@ -500,7 +500,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
 
             try
             {
-                bool headerReturned = false;
+                bool paymentReturned = false;
 
                 foreach (var tr in transactions.Where(t => t.Status == Przelewy24TransactionStatus.Registered || t.Status == Przelewy24TransactionStatus.Expired || t.Status == Przelewy24TransactionStatus.OrderFailed))
                 {
@@ -552,11 +552,11 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Controllers
 
                     if (data.P24Status == Przelewy24Codes.StatusReturned)
                     {
-                        headerReturned = true;
+                        paymentReturned = true;
                     }
                 }
 
-                if (headerReturned)
+                if (paymentReturned)
                 {
                     string backResource = await _localizationService.GetResourceAsync(Przelewy24Defaults.PaymentReturnedResource);
                     string backToUrl = order != null ? differentCustomer ? null : GetOrderDetailsUrl(order.Id) : backToCheckout;

@@ -57,10 +57,10 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     {
         if (transaction.OrderId > 0)
         {
-            var order1 = await _orderService.GetOrderByIdAsync(transaction.OrderId);
+            var order = await _orderService.GetOrderByIdAsync(transaction.OrderId);
 
-            if (order1 != null)
-                return order1;
+            if (order != null)
+                return order;
         }
 
         return await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);

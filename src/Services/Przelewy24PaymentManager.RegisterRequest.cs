@@ -24,10 +24,10 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     {
         var countryId = billingAddress?.CountryId;
         var country = countryId is not null ? await _countryService.GetCountryByIdAsync(countryId.Value) : null;
-        var country2 = country?.TwoLetterIsoCode ?? "";
-        country2 = country2.Trim().ToUpperInvariant();
-        if (country2.Length != 2)
-            country2 = Przelewy24Defaults.DefaultCountry;
+        var countryCode = country?.TwoLetterIsoCode ?? "";
+        countryCode = countryCode.Trim().ToUpperInvariant();
+        if (countryCode.Length != 2)
+            countryCode = Przelewy24Defaults.DefaultCountry;
 
         var email = Przelewy24TextHelper.PickEmail(billingAddress?.Email, customerEmail)
             ?? throw new NopException(await _localizationService.GetResourceAsync("Plugins.Payments.Przelewy24.Register.EmailMissing"));
@@ -54,8 +54,8 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             Address = Przelewy24TextHelper.Address(billingAddress?.Address1, billingAddress?.Address2),
             Zip = Przelewy24TextHelper.Truncate(billingAddress?.ZipPostalCode, Przelewy24Defaults.ZipMaxLength),
             City = Przelewy24TextHelper.Truncate(billingAddress?.City, Przelewy24Defaults.CityMaxLength),
-            Country = country2,
-            Phone = Przelewy24TextHelper.Phone(billingAddress?.PhoneNumber, country2),
+            Country = countryCode,
+            Phone = Przelewy24TextHelper.Phone(billingAddress?.PhoneNumber, countryCode),
             Language = Przelewy24LanguageHelper.Map(language?.LanguageCulture),
             Method = transaction.MethodId > 0 ? transaction.MethodId : null,
             UrlReturn = returnUrl,
