@@ -384,9 +384,7 @@ public class Przelewy24PaymentSettingsController : BaseAdminController
             await _settingService.SaveSettingAsync(settings, x => x.RedirectionTip, 0, true);
         }
 
-        var defaultDictionaryKey = NopSettingsDefaults.SettingsAllAsDictionaryCacheKey;
-
-        await _staticCacheManager.RemoveAsync(defaultDictionaryKey);
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
         foreach (var locale in model.Locales)
             await _localizationService.SaveLocalizedSettingAsync(settings, x => x.RedirectionTip, locale.LanguageId, (locale.RedirectionTip ?? "").Trim());

@@ -1,3 +1,5 @@
+using MelveVo.Plugin.Payments.Przelewy24Payment.Services;
+
 namespace MelveVo.Plugin.Payments.Przelewy24Payment.Domain;
 
 public class Przelewy24PaymentData
@@ -10,5 +12,5 @@ public class Przelewy24PaymentData
     public string Statement { get; set; }
     public bool AlreadyVerified { get; set; }
 
-    public bool IsPaid => P24Status == 1 || P24Status == 2;
+    public bool IsPaid => P24Status == Przelewy24Codes.StatusAdvancePayment || P24Status == Przelewy24Codes.StatusPaymentMade;
 }

@@ -21,6 +21,6 @@ public static class Przelewy24LanguageHelper
         if (string.IsNullOrWhiteSpace(languageCulture) || !languageCulture.Trim().StartsWith("pl", StringComparison.OrdinalIgnoreCase))
             return P24Language.En;
 
-        return "pl";
+        return P24Language.Pl;
     }
 }

@@ -86,7 +86,7 @@ public static class Przelewy24SignHelper
 
     private static string CreateSign(JObject obj)
     {
-        var serialized = ((JToken)obj).ToString(Newtonsoft.Json.Formatting.None);
+        var serialized = obj.ToString(Newtonsoft.Json.Formatting.None);
         var bytes = SHA384.HashData(Encoding.UTF8.GetBytes(serialized));
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }

@@ -64,7 +64,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             return Przelewy24NotificationResult.BadRequest;
         }
 
-        if ((long?)GetLong(body, "merchantId") != settings.MerchantId)
+        if (GetLong(body, "merchantId") != settings.MerchantId)
         {
             await _logger.WarningAsync($"RefundNotification: sessionId={sessionId}, чужой merchantId={GetLong(body, "merchantId")}.");
 
@@ -76,12 +76,12 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         if (refund is not null)
         {
-            await NotifyRefundProcessedAsync(refund, status == 0, "HTTP notification", amount);
+            await NotifyRefundProcessedAsync(refund, status == Przelewy24Codes.RefundNotificationCompleted, "HTTP notification", amount);
 
             return Przelewy24NotificationResult.Ok;
         }
 
-        if (status != 0 || transaction is null)
+        if (status != Przelewy24Codes.RefundNotificationCompleted || transaction is null)
         {
             await LogAsync($"Загрузка отклонена: orderId={orderIdText}, sessionId={sessionId}, status={status}.");
 

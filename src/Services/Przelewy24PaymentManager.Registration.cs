@@ -49,8 +49,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
             .SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                 PluginLog.SystemName, store.Id);
 
-        var cartTotals = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
-        var orderTotal = cartTotals.shoppingCartTotal;
+        var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).shoppingCartTotal;
 
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
             throw new NopException(

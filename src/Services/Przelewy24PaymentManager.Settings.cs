@@ -153,7 +153,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                     if (refreshed?.UpdatedOnUtc < now)
                         await _transactionService.UpdateTransactionAsync(refreshed);
                 }
-                else if (data.P24Status == 0)
+                else if (data.P24Status == Przelewy24Codes.StatusNoPayment)
                 {
                     //still waiting; expire if too old, otherwise refresh the timestamp
                     var limit = settings.TimeLimit > 0
@@ -165,7 +165,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
                     await _transactionService.UpdateTransactionAsync(transaction);
                 }
-                else if (data.P24Status == 3)
+                else if (data.P24Status == Przelewy24Codes.StatusReturned)
                 {
                     //rejected
                     transaction.Status = Przelewy24TransactionStatus.Rejected;
@@ -325,9 +325,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
     private Task<string> RequestToJsonAsync(Przelewy24PaymentSettings settings, Przelewy24Transaction transaction,
         P24RegisterTransactionRequest request)
     {
-        var jsonRequest = JsonConvert.SerializeObject(request);
-
-        return Task.FromResult(jsonRequest);
+        return Task.FromResult(JsonConvert.SerializeObject(request));
     }
 
     #endregion

@@ -180,7 +180,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
                 Currency = info.Currency,
                 MethodId = info.PaymentMethod,
                 Statement = info.Statement,
-                AlreadyVerified = info.Status == 2
+                AlreadyVerified = info.Status == Przelewy24Codes.StatusPaymentMade
             };
     }
 
@@ -253,7 +253,7 @@ public partial class Przelewy24PaymentManager : IPrzelewy24PaymentManager
 
         var data = new Przelewy24PaymentData
         {
-            P24Status = 1,
+            P24Status = Przelewy24Codes.StatusAdvancePayment,
             P24OrderId = GetLong(body, Przelewy24Defaults.OrderIdParamName),
             Amount = GetLong(body, Przelewy24Defaults.AmountParamName),
             Currency = GetString(body, Przelewy24Defaults.CurrencyParamName),

@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                      (transaction.StatusId == orderFailed && transaction.OrderAttempts < maxAttempts)))
                 .OrderBy(transaction => transaction.UpdatedOnUtc)
                 .ThenBy(transaction => transaction.Id)
-                .Take(maxCount > 0 ? maxCount : 50)
+                .Take(maxCount > 0 ? maxCount : Przelewy24Defaults.ReconcileBatchSize)
                 .ToListAsync();
         }
 
@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Services
                     refund.CreatedOnUtc >= newerThanUtc)
                 .OrderBy(refund => refund.CreatedOnUtc)
                 .ThenBy(refund => refund.Id)
-                .Take(maxCount > 0 ? maxCount : 50)
+                .Take(maxCount > 0 ? maxCount : Przelewy24Defaults.ReconcileBatchSize)
                 .ToListAsync();
         }
 
