@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Przelewy24.Tests;
 
-/// <summary>J3-J7: the admin configuration page, its save, connection test, log file and licence, through the host.</summary>
+/// <summary>The admin configuration page, its save, connection test, log file and licence, through the host.</summary>
 public class ConfigurationTests : IClassFixture<HostFactory>
 {
     private const string ConfigureUrl = "/Admin/Przelewy24PaymentSettings/Configure";

@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Przelewy24.Tests;
 
-/// <summary>J1 install / uninstall and J2 routes, through the example host.</summary>
+/// <summary>Install / uninstall and the routes, through the example host.</summary>
 public class InstallTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _host;

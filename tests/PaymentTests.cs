@@ -14,7 +14,7 @@ using Nop.Core.Domain.Payments;
 
 namespace Przelewy24.Tests;
 
-/// <summary>J8-J12: payment info, payment with the order before or after it, notifications and the customer's return.</summary>
+/// <summary>Payment info, payment with the order before or after it, notifications and the customer's return.</summary>
 public class PaymentTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _host;
@@ -94,7 +94,7 @@ public class PaymentTests : IClassFixture<HostFactory>
 
     private List<string> Notes(int orderId) => _host.Data.OrderNotes.Where(n => n.OrderId == orderId).Select(n => n.Note).ToList();
 
-    // ---- J8 payment info ----
+    // ---- payment info ----
 
     [Fact]
     public async Task Payment_info_shows_the_tip_the_regulation_and_the_methods_for_the_cart_amount()
@@ -169,7 +169,7 @@ public class PaymentTests : IClassFixture<HostFactory>
         }
     }
 
-    // ---- J9 order before the payment, J10 order after the payment ----
+    // ---- order before the payment, order after the payment ----
 
     [Fact]
     public async Task Checkout_before_payment_registers_the_order_and_its_cart_at_the_gateway()
@@ -217,7 +217,7 @@ public class PaymentTests : IClassFixture<HostFactory>
         Assert.Equal(before, Transactions(_host, "CustomerId = 2").Count);
     }
 
-    // ---- J11 notification, J12 return ----
+    // ---- notification, return ----
 
     [Fact]
     public async Task Paid_order_before_payment_is_marked_paid_once_and_the_return_leads_to_it()

@@ -14,7 +14,7 @@ using Nop.Core.Domain.Payments;
 
 namespace Przelewy24.Tests;
 
-/// <summary>J13 refunds from the admin, J14 refund notifications, J15 reconciliation and the refund amount rules, through the host.</summary>
+/// <summary>Refunds from the admin, refund notifications, reconciliation and the refund amount rules, through the host.</summary>
 public class RefundTests : IClassFixture<BusyDatabaseHostFactory>
 {
     private const string RefundNotificationUrl = "http://localhost/Plugins/PaymentPrzelewy24/RefundNotification";
