@@ -52,7 +52,7 @@ public class Przelewy24ApiClient : IPrzelewy24ApiClient
 
     #region Helpers
 
-    private async Task DebugInfo(string message)
+    private async Task LogDebugAsync(string message)
     {
         if (_showDebugInfo && _zendatraLogger != null)
             await _zendatraLogger.LogMessageAsync(message);
@@ -104,7 +104,7 @@ public class Przelewy24ApiClient : IPrzelewy24ApiClient
         var posId = ResolvePosId(settings);
 
         if (_showDebugInfo)
-            await DebugInfo($"P24 API [{method} {url}] pos:{posId} key:{Przelewy24TextHelper.Mask(settings.ApiKey)}{(json != null ? Environment.NewLine + json : "")}");
+            await LogDebugAsync($"P24 API [{method} {url}] pos:{posId} key:{Przelewy24TextHelper.Mask(settings.ApiKey)}{(json != null ? Environment.NewLine + json : "")}");
 
         int statusCode;
         string reasonPhrase;
@@ -138,7 +138,7 @@ public class Przelewy24ApiClient : IPrzelewy24ApiClient
         catch (Exception exc)
         {
             if (_showDebugInfo)
-                await DebugInfo($"P24 API [{method} {url}] TRANSPORT ERROR: {exc.Message}");
+                await LogDebugAsync($"P24 API [{method} {url}] TRANSPORT ERROR: {exc.Message}");
 
             if (retryIdempotent)
             {
@@ -151,7 +151,7 @@ public class Przelewy24ApiClient : IPrzelewy24ApiClient
         }
 
         if (_showDebugInfo)
-            await DebugInfo($"P24 API [{method} {url}] {statusCode}{Environment.NewLine}{responseBody}");
+            await LogDebugAsync($"P24 API [{method} {url}] {statusCode}{Environment.NewLine}{responseBody}");
 
         // Rate-limited requests are re-issued once after the provider's Retry-After delay (capped at 10 seconds).
         if (statusCode == 429 && allowRetryOn429)
@@ -372,7 +372,7 @@ public class Przelewy24ApiClient : IPrzelewy24ApiClient
             }
             catch (Przelewy24Exception nextEx) when (nextEx.IsValidation && (nextEx.Message ?? "").Contains("requestid", StringComparison.OrdinalIgnoreCase))
             {
-                await DebugInfo($"P24 refund [reqId:{request.RequestId}] likely reached the provider despite the transport error ({exc.Message}) - deferred to the scheduled status check.");
+                await LogDebugAsync($"P24 refund [reqId:{request.RequestId}] likely reached the provider despite the transport error ({exc.Message}) - deferred to the scheduled status check.");
 
                 return new P24RefundResponse
                 {
