@@ -4,18 +4,18 @@ namespace MelveVo.Plugin.Payments.Przelewy24Payment.Helpers;
 
 public static class Przelewy24OrderLock
 {
-    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> survivors = new();
+    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> semaphores = new();
 
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
         while (true)
         {
-            var semaphore = survivors.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+            var semaphore = semaphores.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
             var acquired = await semaphore.WaitAsync(timeoutMs);
-            lock (survivors)
+            lock (semaphores)
             {
                 //a holder that released meanwhile may have removed this semaphore from the map: take the mapped one
-                if (!acquired || (survivors.TryGetValue(orderGuid, out var current) && current == semaphore))
+                if (!acquired || (semaphores.TryGetValue(orderGuid, out var current) && current == semaphore))
                     return new Lease(orderGuid, semaphore, acquired);
             }
 
@@ -46,9 +46,9 @@ public static class Przelewy24OrderLock
             if (acquired)
                 semaphore.Release();
 
-            lock (survivors)
+            lock (semaphores)
                 if (semaphore.CurrentCount == 1)
-                    survivors.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(orderGuid, semaphore));
+                    semaphores.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(orderGuid, semaphore));
         }
     }
 }
