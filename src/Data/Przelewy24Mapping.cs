@@ -36,7 +36,7 @@ public class Przelewy24TransactionBuilder : NopEntityBuilder<Przelewy24Transacti
             .WithColumn(nameof(Przelewy24Transaction.OrderGuid)).AsGuid()
             .WithColumn(nameof(Przelewy24Transaction.CustomerId)).AsInt32()
             .WithColumn(nameof(Przelewy24Transaction.OrderId)).AsInt32()
-            .WithColumn(nameof(Przelewy24Transaction.SessionId)).AsString(100).NotNullable()
+            .WithColumn(nameof(Przelewy24Transaction.SessionId)).AsString(Przelewy24Defaults.SessionIdMaxLength).NotNullable()
             .WithColumn(nameof(Przelewy24Transaction.P24OrderId)).AsInt64()
             .WithColumn(nameof(Przelewy24Transaction.Amount)).AsInt64()
             .WithColumn(nameof(Przelewy24Transaction.OrderAttempts)).AsInt32()

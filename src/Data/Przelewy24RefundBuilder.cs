@@ -23,7 +23,7 @@ public class Przelewy24RefundBuilder : NopEntityBuilder<Przelewy24Refund>
             .WithColumn(nameof(Przelewy24Refund.TransactionId)).AsInt32()
             .WithColumn(nameof(Przelewy24Refund.CreatedOnUtc)).AsDateTime2()
             .WithColumn(nameof(Przelewy24Refund.StatusId)).AsInt32()
-            .WithColumn(nameof(Przelewy24Refund.SessionId)).AsString(100).NotNullable()
+            .WithColumn(nameof(Przelewy24Refund.SessionId)).AsString(Przelewy24Defaults.SessionIdMaxLength).NotNullable()
             .WithColumn(nameof(Przelewy24Refund.P24OrderId)).AsInt64()
             .WithColumn(nameof(Przelewy24Refund.RequestId)).AsString(100).Nullable()
             .WithColumn(nameof(Przelewy24Refund.Amount)).AsInt64()
